@@ -5,7 +5,7 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using Landfall.TABS;
 using Landfall.TABS.UnitEditor;
-using Landfall.TABS.UnitRig;
+using static Landfall.TABS.UnitRig;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Collections.Generic;

@@ -687,6 +687,7 @@ namespace CalviLor
         }
 
         private Landfall.TABS.UnitEditor.UnitEditorManager cachedEditorManager = null;
+        public Landfall.TABS.UnitEditor.UnitEditorManager GetCachedEditorManager() { return cachedEditorManager; }
         private Landfall.TABS.UnitEditor.UnitEditorEquipedClothing cachedEquipedUI = null;
 
         public void OpenAddClothesMenu()

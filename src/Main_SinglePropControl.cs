@@ -6,7 +6,7 @@ using UnityEngine;
 using BepInEx;
 using Landfall.TABS.UnitEditor;
 using Landfall.TABS;
-using Landfall.TABS.UnitRig;
+using static Landfall.TABS.UnitRig;
 
 namespace CalviLor
 {

@@ -1,13 +1,10 @@
 using System;
 using System.Reflection;
 using BepInEx;
-using BepInEx.Bootstrap;
 using HarmonyLib;
-using Landfall.Modding;
 using Landfall.TABS;
 using Landfall.TABS.GameMode;
 using Landfall.TABS.UnitEditor;
-using SimpleJSON;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;

@@ -63,6 +63,8 @@ namespace CalviLor
         public static bool enableBaseXRay = true;
         public static bool enableRiderXRay = true;
         public static bool enableWeaponXRay = true;
+        public static WeaponSlotConfig activeRightWeapon = new WeaponSlotConfig();
+        public static WeaponSlotConfig activeLeftWeapon = new WeaponSlotConfig();
         public static Stack<UnitModeRecord> spawningRecordStack = new Stack<UnitModeRecord>();
         public static List<UnityEngine.GameObject> ucRiderPreviewObjects = new List<UnityEngine.GameObject>();
 
