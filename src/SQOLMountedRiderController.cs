@@ -26,6 +26,103 @@ namespace CalviLor
         private List<MonoBehaviour> suppressedFlightScripts = new List<MonoBehaviour>();
         private bool restoredOnDismount = false;
         private bool lockedLegsConfigured = false;
+        private bool isAnimDriven = false;
+        private bool severedJointsForAnim = false;
+        private Vector3 animTargetWorldPos = Vector3.zero;
+        private Quaternion animTargetWorldRot = Quaternion.identity;
+
+        // Animation extensions: allows animation systems to override rider positions on the back/seat
+        // without breaking stability.
+        public Transform GetHipOrRootTransform()
+        {
+            // Returns the root when the hip is missing or inactive, so callers always get an
+            // anchor they can use.
+            return riderHipTf != null && riderHipTf.gameObject.activeInHierarchy ? riderHipTf : transform;
+        }
+
+        /// <summary>
+        /// Switches the rider to animation-driven mode. The pose is stored so FixedUpdate can
+        /// reapply it every physics step after the initial hold, and the rider is also snapped to
+        /// it right away.
+        /// </summary>
+        public void ApplyExternalAnimPose(Vector3 worldPos, Quaternion worldRot)
+        {
+            isAnimDriven = true;
+            animTargetWorldPos = worldPos;
+            animTargetWorldRot = worldRot;
+
+            // On first call, sever any residual joint anchors on the rider body so they don't fight the engine physics
+            if (!severedJointsForAnim)
+            {
+                // The flag is set before the call and is never cleared, even by
+                // ClearExternalAnimPose. Joint removal therefore runs at most once per component,
+                // however many poses arrive.
+                severedJointsForAnim = true;
+                SQOLPhysicsHelper.DestroyExternalJoints(gameObject);
+            }
+
+            // Snap the rider directly to the target point
+            SnapRiderToWorldPose(worldPos, worldRot);
+        }
+
+        /// <summary>
+        /// Releases only the hip body. The torso body and any removed joints stay as they are, and
+        /// FixedUpdate goes back to seat pulling on the next step.
+        /// </summary>
+        public void ClearExternalAnimPose()
+        {
+            isAnimDriven = false;
+            if (riderHipRb != null) SQOLPhysicsHelper.SetKinematic(riderHipRb, false);
+        }
+
+        /// <summary>Snaps riderHipTf position/rotation directly to target world coordinates.</summary>
+        private void SnapRiderToWorldPose(Vector3 worldPos, Quaternion worldRot)
+        {
+            // The root is moved rather than the hip, so the hierarchy keeps its shape around the
+            // hip. When the hip is the root itself, the root is placed directly.
+            if (riderHipTf != null && riderHipTf != transform && riderHipTf.gameObject.activeInHierarchy)
+            {
+                Quaternion currentHipRot = riderHipTf.rotation;
+                // Squared length of the current hip rotation. A near-zero quaternion gives no
+                // usable inverse, so in that case the root is simply placed at the target.
+                float magSq = currentHipRot.x * currentHipRot.x + currentHipRot.y * currentHipRot.y + currentHipRot.z * currentHipRot.z + currentHipRot.w * currentHipRot.w;
+                if (magSq > 0.0001f)
+                {
+                    // Turns the root by the rotation that carries the current hip orientation onto
+                    // the target. For example, a hip yawed 30° with a target of 90° gives a 60°
+                    // turn applied to the root.
+                    Quaternion deltaRot = worldRot * Quaternion.Inverse(currentHipRot);
+                    transform.rotation = deltaRot * transform.rotation;
+                    
+                    // The hip offset is read after the rotation, so it already reflects the turned
+                    // hierarchy. Subtracting it puts the hip on worldPos: a hip 0.5 above the root
+                    // with a target at y 2 puts the root at y 1.5.
+                    Vector3 deltaPos = riderHipTf.position - transform.position;
+                    transform.position = worldPos - deltaPos;
+                }
+                else
+                {
+                    transform.position = worldPos;
+                    transform.rotation = worldRot;
+                }
+            }
+            else
+            {
+                transform.position = worldPos;
+                transform.rotation = worldRot;
+            }
+
+            // Keep physical hip body synced to target pose
+            if (riderHipRb != null)
+            {
+                // The hip body is made kinematic and moved to the same pose, so physics does not
+                // drag the hip away from the transforms set above. It stays kinematic until a
+                // later call passes false, as ClearExternalAnimPose and the dismount restore do.
+                SQOLPhysicsHelper.SetKinematic(riderHipRb, true);
+                SQOLPhysicsHelper.MoveBody(riderHipRb, worldPos, worldRot);
+            }
+        }
+
 
         /// <summary>
         /// In seconds. The grip is enforced per frame for 0.4 s; the joint hold lasts 0.16 s of

@@ -1,0 +1,36 @@
+// Stand-in for BepInEx.Logging.ManualLogSource: a named log source; BepInEx's console listener
+// prints each entry as "[Level  :Source] message".
+using System;
+
+namespace BepInEx.Logging
+{
+    public class ManualLogSource
+    {
+        private readonly string sourceName;
+
+        public ManualLogSource(string sourceName)
+        {
+            this.sourceName = sourceName;
+        }
+
+        public void LogInfo(object data)
+        {
+            Log("Info", data);
+        }
+
+        public void LogWarning(object data)
+        {
+            Log("Warning", data);
+        }
+
+        public void LogError(object data)
+        {
+            Log("Error", data);
+        }
+
+        private void Log(string level, object data)
+        {
+            Console.WriteLine("[" + level.PadRight(7) + ":" + sourceName + "] " + data);
+        }
+    }
+}
