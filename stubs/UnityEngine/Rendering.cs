@@ -257,7 +257,6 @@ namespace UnityEngine
         public Material(Shader shader)
         {
             m_Shader = shader;
-            name = "";
         }
 
         public Shader shader => m_Shader;

@@ -47,8 +47,8 @@ namespace UnityEngine
         public bool wordWrap { get; set; }
         public TextAnchor alignment { get; set; }
         public TextClipping clipping { get; set; }
-        public GUIStyleState normal { get; set; }
-        public GUIStyleState onNormal { get; set; }
+        public GUIStyleState normal { get; }
+        public GUIStyleState onNormal { get; }
 
         // A style named by a string (e.g. BeginVertical("box")) is the skin's style of that name.
         public static implicit operator GUIStyle(string str)
@@ -70,9 +70,9 @@ namespace UnityEngine
         {
         }
 
-        public GUIStyle label { get; set; } = new GUIStyle();
-        public GUIStyle box { get; set; } = new GUIStyle { alignment = TextAnchor.UpperCenter };
-        public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter };
-        public GUIStyle window { get; set; } = new GUIStyle { alignment = TextAnchor.UpperCenter };
+        public GUIStyle label { get; } = new GUIStyle();
+        public GUIStyle box { get; } = new GUIStyle { alignment = TextAnchor.UpperCenter };
+        public GUIStyle button { get; } = new GUIStyle { alignment = TextAnchor.MiddleCenter };
+        public GUIStyle window { get; } = new GUIStyle { alignment = TextAnchor.UpperCenter };
     }
 }
