@@ -9,8 +9,10 @@ namespace Host
     {
         public static int Main(string[] args)
         {
+            // The plug-in folder is BepInEx/plugins under the game's folder (here the current one), so
+            // the saves are still there at the next start.
             TextReader input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
-            using (Session session = new Session())
+            using (Session session = new Session(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "plugins")))
             {
                 Console.WriteLine("unit editor running, plug-in loaded; saves under " + session.PluginPath + " (help lists the commands)");
                 string line;
