@@ -88,6 +88,10 @@ namespace CalviLor
                 SyncSelectedRiderFields();
                 // No previews are drawn for native riders.
                 SQOLUnitModeManager.ClearUCRiderPreviews();
+                // The respawn inside LoadUnit showed the previous unit's offset and locks; the
+                // reset state replaces them.
+                SQOLUnitModeManager.ApplyUCMainUnitPosPreview(manager);
+                SQOLUnitModeManager.ApplyUCPosePreview(manager);
             }
         }
 

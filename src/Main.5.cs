@@ -682,12 +682,12 @@ namespace CalviLor
                     { 
                         // Undo is pushed and the change saved only when the mode actually changes,
                         // so a repeated click adds no undo entry.
-                        if (cur.freeWalkMode) { PushRiderUndo(cur); cur.freeWalkMode = false; AutoSaveActiveUnitMode(mgr); }
+                        if (cur.freeWalkMode) { PushRiderUndo(cur); cur.freeWalkMode = false; SQOLUnitModeManager.UpdateUCRiderPreviewTransforms(mgr); AutoSaveActiveUnitMode(mgr); }
                     }
                     GUI.backgroundColor = cur.freeWalkMode ? new Color(0.55f, 1f, 0.65f) : new Color(0.85f, 0.85f, 0.85f);
                     if (GUILayout.Button("🚶 FREE WALK (Squad Follow)", GUILayout.Height(21))) 
                     { 
-                        if (!cur.freeWalkMode) { PushRiderUndo(cur); cur.freeWalkMode = true; AutoSaveActiveUnitMode(mgr); }
+                        if (!cur.freeWalkMode) { PushRiderUndo(cur); cur.freeWalkMode = true; SQOLUnitModeManager.UpdateUCRiderPreviewTransforms(mgr); AutoSaveActiveUnitMode(mgr); }
                     }
                     GUI.backgroundColor = Color.white;
                     GUILayout.EndHorizontal();

@@ -202,8 +202,8 @@ namespace CalviLor
                                 if (clothWrap.prop != null) pName = clothWrap.prop.name;
                                 if (clothWrap.propData != null)
                                 {
-                                    if (clothWrap.propData.m_equip == Landfall.TABS.UnitRig.EquipType.Left) equipStr = " [L]";
-                                    else if (clothWrap.propData.m_equip == Landfall.TABS.UnitRig.EquipType.Right) equipStr = " [R]";
+                                    if (clothWrap.propData.m_equip == equipTypes[1]) equipStr = " [L]";
+                                    else if (clothWrap.propData.m_equip == equipTypes[2]) equipStr = " [R]";
                                 }
                             }
                             
@@ -328,8 +328,8 @@ namespace CalviLor
                             if (clothWrap.prop != null) pName = clothWrap.prop.name;
                             if (clothWrap.propData != null)
                             {
-                                if (clothWrap.propData.m_equip == Landfall.TABS.UnitRig.EquipType.Left) equipStr = " [L]";
-                                else if (clothWrap.propData.m_equip == Landfall.TABS.UnitRig.EquipType.Right) equipStr = " [R]";
+                                if (clothWrap.propData.m_equip == equipTypes[1]) equipStr = " [L]";
+                                else if (clothWrap.propData.m_equip == equipTypes[2]) equipStr = " [R]";
                             }
                         }
                         

@@ -90,6 +90,10 @@ namespace CalviLor
             {
                 // State is reset first so the synced UI fields show the cleared unit.
                 SQOLUnitModeManager.ResetActiveState();
+                // The respawn inside ClearUnit showed the old offset and locks; the reset state
+                // replaces them.
+                SQOLUnitModeManager.ApplyUCMainUnitPosPreview(__instance);
+                SQOLUnitModeManager.ApplyUCPosePreview(__instance);
                 if (Main.Instance != null)
                 {
                     Main.Instance.SyncSelectedRiderFields();

@@ -21,6 +21,9 @@ namespace CalviLor
             try
             {
                 if (__result == null || __instance == null || equipedClothesField == null) return;
+                // The blueprint the editor exports (and hands to its test) gets the live Unit Mode at spawn.
+                Main.lastExportedEditorBlueprint = __result;
+                Main.lastExportedEditorTeam = __instance.currentTeam;
 
                 System.Collections.IList clothesList = equipedClothesField.GetValue(__instance) as System.Collections.IList;
                 if (clothesList == null || __result.m_propData == null) return;

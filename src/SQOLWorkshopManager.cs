@@ -97,7 +97,7 @@ namespace CalviLor
             try
             {
                 string path = Path.Combine(GetWorkshopFolder(), "workshop_config.json");
-                File.WriteAllText(path, JsonUtility.ToJson(config, true), Encoding.UTF8);
+                File.WriteAllText(path, JsonUtility.ToJson(config, true));
                 return null;
             }
             catch (Exception ex)
@@ -131,7 +131,7 @@ namespace CalviLor
             try
             {
                 string path = Path.Combine(GetWorkshopFolder(), "liked_sets.txt");
-                File.WriteAllLines(path, new List<string>(likedIds).ToArray(), Encoding.UTF8);
+                File.WriteAllLines(path, new List<string>(likedIds).ToArray());
             }
             catch (Exception)
             {
@@ -168,7 +168,7 @@ namespace CalviLor
             try
             {
                 string path = Path.Combine(GetWorkshopFolder(), "owner_secrets.json");
-                File.WriteAllText(path, JsonUtility.ToJson(ownerSecrets, true), Encoding.UTF8);
+                File.WriteAllText(path, JsonUtility.ToJson(ownerSecrets, true));
             }
             catch (Exception)
             {
@@ -403,7 +403,7 @@ namespace CalviLor
             T reply = null;
             try
             {
-                reply = JsonUtility.FromJson<T>(Encoding.UTF8.GetString(body ?? new byte[0]));
+                reply = JsonUtility.FromJson<T>(Encoding.UTF8.GetString(body ?? new byte[0]).TrimStart('\uFEFF'));
             }
             catch (Exception)
             {

@@ -36,6 +36,11 @@ namespace Host
             ServiceLocator.GetService<GameModeService>().CurrentGameMode = new SandboxGameMode();
             ServiceLocator.GetService<GameStateManager>().EnterPlacementState();
             Editor = EditorSceneStandIn.Build();
+            // Each start of the game is a new process: the plug-in's static fields start from their initial values.
+            foreach (Type type in typeof(Main).Assembly.GetTypes())
+            {
+                if (!type.ContainsGenericParameters) type.TypeInitializer?.Invoke(null, null);
+            }
             GameObject loader = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(loader);
             Plugin = loader.AddComponent<Main>();
@@ -48,6 +53,16 @@ namespace Host
             for (int i = 0; i < count; i++)
             {
                 EngineLoop.RunFrame();
+            }
+        }
+
+        public void Wait(int milliseconds)
+        {
+            System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+            while (clock.ElapsedMilliseconds < milliseconds)
+            {
+                EngineLoop.RunFrame();
+                System.Threading.Thread.Sleep(5);
             }
         }
 
@@ -65,11 +80,15 @@ namespace Host
   print                       the screen: each window and its controls
   click W | L                 rclick W | L      hover W | L
   type W | L | TEXT           slide W | L | VALUE      select W | L | OPTION
+  drag W | DX DY              drag a window by its title strip
+  look W                      the colours and background image a window is drawn with
   mouse X Y | mouse off       move the mouse (screen pixels from the top left)
   wheel DY                    turn the mouse wheel for one frame
   frames N                    run N frames
+  wait MS                     let MS milliseconds of real time pass, frames running (web requests)
   clip [TEXT]                 print or set the clipboard
   unit                        the edited unit's props (blueprint and spawned)
+  camera                      the editor camera (position, rotation, field of view)
   equip ITEM [left] | remove ITEM | page CLOTHINGTYPES|WEAPONS
   cell N hover|leave|click|rclick      item ITEM hover|leave   (the game's own cells)
   load UNIT | save [NAME] | clear | rider UNIT|none | base N | test | stoptest
@@ -95,6 +114,19 @@ namespace Host
                 case "type": return Aim(IMGUIActionKind.Type, parts);
                 case "slide": return Aim(IMGUIActionKind.Slide, parts);
                 case "select": return Aim(IMGUIActionKind.Select, parts);
+                case "drag": return Aim(IMGUIActionKind.Drag, new[] { parts[0], "", parts.Length > 1 ? parts[1] : "" });
+                case "look":
+                {
+                    IMGUIWindow w = IMGUIRecorder.FindWindow(rest);
+                    if (w == null) return "not on the screen: " + rest;
+                    return w.Title + ": font " + w.ContentColor + ", background " + w.BackgroundColor
+                        + (w.Background == null ? "" : ", image " + w.Background.width + "x" + w.Background.height);
+                }
+                case "camera":
+                {
+                    Camera cam = Object.FindObjectOfType<CameraSpinner>().renderingCamera;
+                    return "camera at " + cam.transform.localPosition + " rot " + cam.transform.localEulerAngles + " field of view " + cam.fieldOfView.ToString("F1", CultureInfo.InvariantCulture);
+                }
                 case "mouse":
                     if (rest == "off") IMGUIRecorder.MoveMouse(-1000f, -1000f);
                     else IMGUIRecorder.MoveMouse(Num(args[0]), Num(args[1]));
@@ -106,6 +138,7 @@ namespace Host
                     Input.mouseScrollDelta = Vector2.zero;
                     return "";
                 case "frames": Frames(args.Length > 0 ? int.Parse(args[0]) : 1); return "";
+                case "wait": Wait(int.Parse(args[0])); return "";
                 case "clip":
                     if (rest.Length == 0) return GUIUtility.systemCopyBuffer ?? "";
                     GUIUtility.systemCopyBuffer = rest;

@@ -1,6 +1,6 @@
 // Stand-in for the game's shipped content: builds the content database's prefabs and units (four
 // unit bases from UnitBaseBuilder - the Horse with a seat -, eight clothing props, three weapons,
-// four units).
+// each item with its icon, four units).
 using DM;
 using UnityEngine;
 
@@ -62,7 +62,9 @@ namespace Landfall.TABS
             GameObject root = new GameObject(name);
             root.transform.SetParent(prefabRoot, false);
             CharacterItem item = root.AddComponent<CharacterItem>();
-            item.Setup(new DatabaseEntity { GUID = new DatabaseID(id), Name = name }, bone, paired, colors, teamColors);
+            Texture2D icon = new Texture2D(64, 64) { name = name + " Icon" };
+            DatabaseEntity entity = new DatabaseEntity { GUID = new DatabaseID(id), Name = name, SpriteIcon = Sprite.Create(icon, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f)) };
+            item.Setup(entity, bone, paired, colors, teamColors);
             GameObject mesh = new GameObject("Mesh");
             mesh.transform.SetParent(root.transform, false);
             mesh.AddComponent<MeshFilter>().sharedMesh = cube;

@@ -1,7 +1,8 @@
 // Stand-in for Unity's UnityEngine.GUI, GUIUtility, GUILayoutUtility and TextEditor: GUI state the plug-in
-// sets (colours, enabled, skin, control names, keyboard focus), window helpers that have nothing to do without
-// drawing, the last laid-out rect, per-control state objects and an in-memory clipboard (systemCopyBuffer)
-// the host can set and print.
+// sets (colours, enabled, skin, control names, keyboard focus), window helpers (DragWindow moves the window a
+// drag action aims at; the others have nothing to do without drawing), textures drawn at a rect (recorded), the
+// last laid-out rect, per-control state objects and an in-memory clipboard (systemCopyBuffer) the host can set
+// and print.
 using System;
 using System.Collections.Generic;
 
@@ -47,6 +48,7 @@ namespace UnityEngine
 
         public static void DragWindow(Rect position)
         {
+            IMGUIRecorder.DragWindow(position);
         }
 
         public static void BringWindowToFront(int windowID)
@@ -55,6 +57,7 @@ namespace UnityEngine
 
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend)
         {
+            IMGUIRecorder.Texture(image, position);
         }
     }
 

@@ -1,7 +1,8 @@
 // Stand-in only, no Unity counterpart: IMGUI as a text renderer. Each frame (BeginFrame/EndFrame around the
 // OnGUI pass) it records what GUILayout drew, window by window, with a simple rect per control (rows stacked,
 // horizontal groups side by side, scroll views clipping their content). Render() prints the last frame; a
-// queued action aimed at a control by window title and label is fed to the next OnGUI pass.
+// queued action aimed at a control by window title and label (a drag: at the window's title strip) is fed to the
+// next OnGUI pass.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -9,7 +10,7 @@ using System.Text;
 
 namespace UnityEngine
 {
-    public enum IMGUIActionKind { Click, RightClick, Hover, Type, Slide, Select }
+    public enum IMGUIActionKind { Click, RightClick, Hover, Type, Slide, Select, Drag }
 
     public sealed class IMGUIControl
     {
@@ -31,6 +32,10 @@ namespace UnityEngine
         public int Id { get; internal set; }
         public string Title { get; internal set; }
         public Rect Rect { get; internal set; }
+        // What the window was drawn with: the GUI colours and its style's background texture.
+        public Color ContentColor { get; internal set; }
+        public Color BackgroundColor { get; internal set; }
+        public Texture Background { get; internal set; }
         public IReadOnlyList<IMGUIControl> Controls => controls;
         internal readonly List<IMGUIControl> controls = new List<IMGUIControl>();
         internal readonly List<Rect> viewports = new List<Rect>();
@@ -61,7 +66,7 @@ namespace UnityEngine
             public string Family, Key, Argument;
             public bool ByName, ByIndex, Used;
             public float SlideValue;
-            public Vector2 Mouse, ScrollTo;
+            public Vector2 Mouse, ScrollTo, Delta;
         }
 
         private static List<IMGUIWindow> last = new List<IMGUIWindow>();
@@ -114,6 +119,7 @@ namespace UnityEngine
                     case IMGUIActionKind.Slide: Event.current.Set(EventType.MouseDown, 0); break;
                     case IMGUIActionKind.Type: Event.current.Set(EventType.KeyDown, 0); break;
                     case IMGUIActionKind.Hover: Event.current.Set(EventType.Repaint, 0); break;
+                    case IMGUIActionKind.Drag: Event.current.Set(EventType.MouseDrag, 0); break;
                     default: Event.current.Set(EventType.MouseUp, 0); break;
                 }
             }
@@ -222,6 +228,14 @@ namespace UnityEngine
         {
             IMGUIWindow w = FindWindow(window);
             if (w == null) return null;
+            if (kind == IMGUIActionKind.Drag)
+            {
+                // A window dragged by the middle of its title strip; the argument is "DX DY" in pixels.
+                string[] d = (argument ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                if (d.Length != 2 || !float.TryParse(d[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float dx)
+                    || !float.TryParse(d[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float dy)) return null;
+                return new Pending { Kind = kind, WindowId = w.Id, Delta = new Vector2(dx, dy), Mouse = new Vector2(w.Rect.x + w.Rect.width / 2f, w.Rect.y + 5f) };
+            }
             label = label ?? "";
             Pending p = Match(kind, w, label, argument, 1);
             int at = label.LastIndexOf('@');
@@ -371,6 +385,29 @@ namespace UnityEngine
             return image != null && !string.IsNullOrEmpty(image.name) ? "(image " + image.name + ")" : "(image)";
         }
 
+        // A texture drawn at a rect of the current group (GUI.DrawTexture...): recorded where it is drawn, not laid out.
+        internal static void Texture(Texture image, Rect position)
+        {
+            EnsureWindow();
+            int scroll = -1;
+            for (int i = stack.Count - 1; i >= 0 && scroll < 0; i--) scroll = stack[i].Scroll;
+            win.controls.Add(new IMGUIControl
+            {
+                Kind = "Texture", Text = ImageText(image), Enabled = GUI.enabled,
+                Rect = new Rect(position.x + clip.x, position.y + clip.y, position.width, position.height), Family = "static", Scroll = scroll
+            });
+        }
+
+        // GUI.DragWindow: the drag aimed at the current window, when it starts inside the drag rect (window coordinates).
+        internal static void DragWindow(Rect position)
+        {
+            Pending a = active;
+            if (a == null || a.Kind != IMGUIActionKind.Drag || a.Used || win == null || win.Id != a.WindowId) return;
+            if (!position.Contains(new Vector2(a.Mouse.x - clip.x, a.Mouse.y - clip.y))) return;
+            a.Used = true;
+            Event.current.Use();
+        }
+
         internal static Rect Window(int id, Rect rect, GUI.WindowFunction func, string title, GUIStyle style)
         {
             if (frame == null) frame = new List<IMGUIWindow>();
@@ -379,7 +416,9 @@ namespace UnityEngine
             Vector2 saveClip = clip;
             bool bare = ReferenceEquals(style, GUIStyle.none);
             float pad = bare ? 0f : 6f, top = bare ? 0f : 20f;
-            win = new IMGUIWindow { Id = id, Title = title ?? "", Rect = rect };
+            win = new IMGUIWindow { Id = id, Title = title ?? "", Rect = rect, ContentColor = GUI.contentColor, BackgroundColor = GUI.backgroundColor, Background = style?.normal.background };
+            // Unity runs a window's function with the colours of the GUI.Window call and gives the caller its own back.
+            Color saveContent = GUI.contentColor, saveBackground = GUI.backgroundColor;
             frame.Add(win);
             stack = new List<Group> { new Group { X = pad, Y = top, Width = rect.width - 2f * pad } };
             clip = new Vector2(rect.x, rect.y);
@@ -394,10 +433,18 @@ namespace UnityEngine
                 Group root = stack[0];
                 rect.width = Math.Max(rect.width, root.Cross + 2f * pad);
                 rect.height = Math.Max(rect.height, top + root.Cursor + pad);
+                // GUI.DragWindow took the drag aimed at this window: the window comes back moved.
+                if (active != null && active.Kind == IMGUIActionKind.Drag && active.Used && active.WindowId == id)
+                {
+                    rect.x += active.Delta.x;
+                    rect.y += active.Delta.y;
+                }
                 win.Rect = rect;
                 win = saveWin;
                 stack = saveStack;
                 clip = saveClip;
+                GUI.contentColor = saveContent;
+                GUI.backgroundColor = saveBackground;
             }
             return rect;
         }
