@@ -37,9 +37,16 @@ namespace Host
             ServiceLocator.GetService<GameStateManager>().EnterPlacementState();
             Editor = EditorSceneStandIn.Build();
             // Each start of the game is a new process: the plug-in's static fields start from their initial values.
-            foreach (Type type in typeof(Main).Assembly.GetTypes())
+            // A type initializer runs only once per process (invoking it again does nothing), so a copy of it runs;
+            // fields start at zero first, as the compiler leaves initialisers to a default value ("= null") out.
+            // Readonly fields keep their objects.
+            foreach (Type type in typeof(Main).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters))
             {
-                if (!type.ContainsGenericParameters) type.TypeInitializer?.Invoke(null, null);
+                foreach (System.Reflection.FieldInfo f in type.GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                {
+                    if (!f.IsLiteral && !f.IsInitOnly) f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
+                }
+                if (type.TypeInitializer != null) Harmony.ReversePatch(type.TypeInitializer, new HarmonyMethod(typeof(Session), nameof(StaticInit)), typeof(Session).GetMethod(nameof(KeepReadonly), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)).Invoke(null, null);
             }
             GameObject loader = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(loader);
@@ -284,6 +291,16 @@ namespace Host
         private static UnitBlueprint Unit(string name)
         {
             return DM.ContentDatabase.Instance().GetAllUnitBlueprints().LastOrDefault(u => u != null && u.Entity != null && string.Equals(u.Entity.Name, name.Trim(), StringComparison.OrdinalIgnoreCase));
+        }
+
+        // Stands in for a copy of a type initializer (see the constructor).
+        private static void StaticInit()
+        {
+        }
+
+        private static System.Collections.Generic.IEnumerable<CodeInstruction> KeepReadonly(System.Collections.Generic.IEnumerable<CodeInstruction> code)
+        {
+            return code.Select(i => i.opcode == System.Reflection.Emit.OpCodes.Stsfld && ((System.Reflection.FieldInfo)i.operand).IsInitOnly ? new CodeInstruction(System.Reflection.Emit.OpCodes.Pop).MoveLabelsFrom(i).MoveBlocksFrom(i) : i);
         }
 
         private static float Num(string s)
