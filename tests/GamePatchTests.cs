@@ -185,7 +185,7 @@ namespace CalviLor.Tests
         }
 
         [Fact]
-        public void MoreClothingThanTheGameAllowsCanBeEquippedAndTheCounterShowsInfinity()
+        public void MoreClothingAndAbilitiesThanTheGameAllowsCanBeEquippedAndTheCounterShowsInfinity()
         {
             using (Session s = new Session())
             {
@@ -199,6 +199,8 @@ namespace CalviLor.Tests
                 PageCounter counter = Object.FindObjectOfType<PageCounter>();
                 Assert.Equal("27", counter.PageNumber.text);
                 Assert.Equal("∞", counter.Count.text);
+                foreach (string ability in new[] { "Dash", "Block", "Heal", "Leap" }) s.Run("ability " + ability);
+                Assert.Contains("abilities: Dash, Block, Heal, Leap", s.Run("unit"));
             }
         }
 

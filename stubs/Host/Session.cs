@@ -96,7 +96,7 @@ namespace Host
   clip [TEXT]                 print or set the clipboard
   unit                        the edited unit's props (blueprint and spawned)
   camera                      the editor camera (position, rotation, field of view)
-  equip ITEM [left] | remove ITEM | page CLOTHINGTYPES|WEAPONS
+  equip ITEM [left] | remove ITEM | ability NAME | page CLOTHINGTYPES|WEAPONS
   cell N hover|leave|click|rclick      item ITEM hover|leave   (the game's own cells)
   load UNIT | save [NAME] | clear | rider UNIT|none | base N | test | stoptest
   place UNIT X Z [red|blue] | battle | placement | units";
@@ -181,6 +181,13 @@ namespace Host
                     Editor.Equip(item, left);
                     break;
                 }
+                case "ability":
+                {
+                    string ability = DM.ContentDatabase.Instance().LandfallContentDatabase.Abilities.FirstOrDefault(a => string.Equals(a, rest, StringComparison.OrdinalIgnoreCase));
+                    if (ability == null) return "no such ability: " + rest;
+                    Editor.EquipAbility(ability);
+                    break;
+                }
                 case "remove":
                 {
                     var wrapper = Editor.EquipedClothes.FirstOrDefault(w => w.prop != null && w.prop.name == rest);
@@ -260,7 +267,7 @@ namespace Host
         private string DescribeUnit()
         {
             StringBuilder sb = new StringBuilder();
-            sb.AppendLine("unit: " + Editor.UIManager.GetUnitName());
+            sb.AppendLine("unit: " + Editor.UIManager.GetUnitName() + "; abilities: " + string.Join(", ", Editor.EquipedAbilities));
             foreach (var w in Editor.EquipedClothes)
             {
                 PropItemData d = w.propData;

@@ -51,6 +51,7 @@ namespace Landfall.TABS.UnitEditor
         internal UnitBlueprint unitToEdit;
 
         internal List<EquipedClothingWrapper> EquipedClothes => equipedClothes;
+        internal readonly List<string> EquipedAbilities = new List<string>();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Start()
@@ -111,6 +112,15 @@ namespace Landfall.TABS.UnitEditor
             }
             SetupUnit(false);
             UIManager.SetupEquipedClothing(equipedClothes[equipedClothes.Count - 1]);
+        }
+
+        /// <summary>A player's pick of an ability: added up to the ability limit.</summary>
+        internal void EquipAbility(string ability)
+        {
+            if (EquipedAbilities.Count < GetMaxAbilityCount())
+            {
+                EquipedAbilities.Add(ability);
+            }
         }
 
         /// <summary>Adds a prop to the equipped list (up to the clothing limit); SetupUnit spawns it.</summary>
@@ -288,6 +298,7 @@ namespace Landfall.TABS.UnitEditor
             {
                 return;
             }
+            EquipedAbilities.Clear();
             DespawnEquipment();
             loadedUnit = unit;
             currentIcon = null;
@@ -327,6 +338,7 @@ namespace Landfall.TABS.UnitEditor
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ClearUnit()
         {
+            EquipedAbilities.Clear();
             DespawnEquipment();
             loadedUnit = null;
             currentIcon = null;
