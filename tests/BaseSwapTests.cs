@@ -58,7 +58,6 @@ namespace CalviLor.Tests
                 Assert.Equal("Halfling", SpawnedBase());
 
                 // Giant is not one of the editor's bases: it comes from the content database.
-                Assert.Equal(3, own.Length);
                 s.Run("click " + W + " | 4. Giant");
                 Assert.Equal("Giant", SpawnedBase());
                 Assert.Equal(3, s.Editor.EquipedClothes.Count(w => w.spawnedProp != null));

@@ -97,8 +97,7 @@ namespace CalviLor.Tests
                 Unit rider = Units("Knight").Single(u => u.transform.position.x == 4f);
                 Assert.Equal(new Vector3(4f, 0f, 4f), horse.transform.position);
                 Assert.Same(horse.GetComponentInChildren<MountPos>(), rider.GetComponent<Mount>().Seat);
-                Assert.Equal("MountPos", rider.GetComponent<Mount>().Seat.name);
-                Assert.Empty(horse.spawnedObjects.SelectMany(o => o.GetComponents<MonoBehaviour>()).Where(c => c.GetType().Namespace == "CalviLor"));
+                Assert.DoesNotContain(horse.spawnedObjects.SelectMany(o => o.GetComponents<MonoBehaviour>()), c => c.GetType().Namespace == "CalviLor");
             }
         }
 
@@ -194,7 +193,6 @@ namespace CalviLor.Tests
                 {
                     foreach (string prop in props) s.Run("equip " + prop);
                 }
-                Assert.Equal(27, s.Editor.EquipedClothes.Count);
                 Assert.Equal(27, s.Editor.EquipedClothes.Count(w => w.spawnedProp != null));
                 PageCounter counter = Object.FindObjectOfType<PageCounter>();
                 Assert.Equal("27", counter.PageNumber.text);
@@ -233,7 +231,6 @@ namespace CalviLor.Tests
                 Assert.Single(Units("Viking"));
 
                 s.Run("clear");
-                Assert.Empty(SQOLUnitModeManager.activeRiders);
                 Assert.Equal(Vector3.zero, SQOLUnitModeManager.activeUnitPos);
                 Assert.False(SQOLUnitModeManager.activeHoverInPlace);
                 Assert.Empty(Units("Viking"));

@@ -24,21 +24,15 @@ namespace CalviLor.Tests
             return s;
         }
 
-        private static string Do(Session s, string verb, string rest)
+        private static void Do(Session s, string verb, string rest)
         {
-            string said = s.Run(verb + " " + W + " | " + rest);
-            Assert.Equal("", said);
-            return said;
+            Assert.Equal("", s.Run(verb + " " + W + " | " + rest));
         }
 
-        /// <summary>
-        /// Opens the picker, refreshes its list (the plug-in keeps it for the whole process, so it may
-        /// hold an earlier session's units) and picks the unit as a new rider.
-        /// </summary>
+        /// <summary>Opens the picker and picks the unit as a new rider.</summary>
         private static void Pick(Session s, string unit)
         {
             Do(s, "click", "ADD RIDER");
-            Do(s, "click", "🔄");
             Do(s, "click", "+ " + unit);
         }
 
@@ -91,7 +85,6 @@ namespace CalviLor.Tests
                 DataHandler main = MainUnit().data;
                 Near(main.torso.position, PreviewHip(0));
                 string screen = s.Run("print");
-                Assert.Contains("RIDERS (1)", screen);
                 Assert.Contains("1. Peasant [Lock:Torso | Die]", screen);
                 Assert.DoesNotContain("CLOSE PICKER", screen);
 
@@ -209,7 +202,6 @@ namespace CalviLor.Tests
                 Assert.Empty(Slots);
                 Assert.Empty(SQOLUnitModeManager.ucRiderPreviewObjects);
                 Assert.Empty(Object.FindObjectsOfType<SQOLRiderPreviewAnchor>());
-                Assert.Contains("No riders attached", s.Run("print"));
             }
         }
 

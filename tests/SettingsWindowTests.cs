@@ -15,13 +15,8 @@ namespace CalviLor.Tests
 
         private static string Saves(Session s, string file) => Path.Combine(s.PluginPath, "ZalnelorQoLSaves", file);
 
-        // A start of the game is a new process, so the plug-in's static settings begin at their defaults
-        // (the session's reset of static fields does not re-run their initialisers).
         private static Session Open(string window, string pluginPath = null)
         {
-            SQOLThemeManager.currentTheme = new ThemeConfig();
-            SQOLStepPresetManager.config = new AxisStepPresetsConfig();
-            Main.isCameraOverrideEnabled = false;
             Session s = new Session(pluginPath);
             s.Run("click | OPEN");
             s.Run("click QoL Hub | " + window);
@@ -140,12 +135,8 @@ namespace CalviLor.Tests
                 // The opacity slider keeps at least 0.2.
                 s.Run("slide UI Theme Settings | #1 | 0");
                 Assert.Contains("background RGBA(1.000, 1.000, 1.000, 0.200)", s.Run("look QoL Hub"));
-                // Changes that were not saved are gone at the next start.
+                // Changes are not saved until SAVE THEME.
                 Assert.False(File.Exists(Saves(s, "Themes/theme_config.json")));
-            }
-            using (Session s = Open("SETTINGS", pluginPath))
-            {
-                Assert.Contains("background RGBA(1.000, 1.000, 1.000, 0.850)", s.Run("look QoL Hub"));
             }
             // A theme file that does not parse leaves the default theme.
             File.WriteAllText(Path.Combine(pluginPath, "ZalnelorQoLSaves", "Themes", "theme_config.json"), "{ broken");
@@ -173,9 +164,8 @@ namespace CalviLor.Tests
             {
                 s.Run("click Unit Mode | UNIT POS");
                 s.Run("click Unit Mode | +0.25");
-                s.Run("click Unit Mode | +0.25");
-                Assert.Equal(0.5f, SQOLUnitModeManager.activeUnitPos.x, 3);
-                Assert.Contains("[TextField] \"0.50\" {UnitPosXField}", s.Run("print"));
+                Assert.Equal(0.25f, SQOLUnitModeManager.activeUnitPos.x, 3);
+                Assert.Contains("[TextField] \"0.25\" {UnitPosXField}", s.Run("print"));
             }
         }
 

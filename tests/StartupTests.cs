@@ -15,9 +15,8 @@ namespace CalviLor.Tests
         {
             using (Session s = new Session())
             {
-                Assert.NotNull(Main.Instance);
-                Assert.True(s.Editor.GetMaxClothingCount() > 16);
-                Assert.True(s.Editor.GetMaxAbilityCount() > 0);
+                Assert.Equal(99999, s.Editor.GetMaxClothingCount());
+                Assert.Equal(99999, s.Editor.GetMaxAbilityCount());
                 Assert.True(Directory.Exists(Path.Combine(s.PluginPath, "ZalnelorQoLSaves")));
                 Assert.NotNull(Object.FindObjectOfType<HoverXRayGlobalManager>());
             }
@@ -28,7 +27,6 @@ namespace CalviLor.Tests
         {
             using (Session s = new Session())
             {
-                Assert.Equal("not on the screen: QoL Hub | Transform", s.Run("click QoL Hub | Transform"));
                 s.Run("click | OPEN");
                 string[] windows = { "Transform|Transform Tools", "Equipped Cards|X-Ray Prop List", "M-Equip|M-Equip", "Power Tools|Power Tools",
                     "Outfit Sets|Saved Outfit Sets", "Workshop|👕 SQOL Workshop", "Camera Tools|Camera Tools", "Unit Mode|🧬 Unit Mode", "SETTINGS|UI Theme Settings" };

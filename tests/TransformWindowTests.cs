@@ -61,32 +61,25 @@ namespace CalviLor.Tests
         [Fact]
         public void ASliderAndAStepButtonChangeThePropAndUndoStepsBack()
         {
-            try
+            using (Session s = OpenPropList())
             {
-                using (Session s = OpenPropList())
-                {
-                    s.Run("click X-Ray Prop List | 1. Knight Helmet");
-                    s.Run("slide Transform Tools | #1 | 2");
-                    Near(new Vector3(2f, 1f, 1f), Saved(s, 0).m_scale);
-                    Near(new Vector3(2f, 1f, 1f), Spawned(s, 0).localScale);
+                s.Run("click X-Ray Prop List | 1. Knight Helmet");
+                s.Run("slide Transform Tools | #1 | 2");
+                Near(new Vector3(2f, 1f, 1f), Saved(s, 0).m_scale);
+                Near(new Vector3(2f, 1f, 1f), Spawned(s, 0).localScale);
 
-                    // A new step on the position X row starts as "1".
-                    s.Run("click Transform Tools | + Add@4");
-                    s.Run("click Transform Tools | +1");
-                    Near(new Vector3(1f, 0.2f, 0f), Saved(s, 0).m_positionOffset);
-                    Near(new Vector3(1f, 0.2f, 0f), Spawned(s, 0).localPosition);
+                // A new step on the position X row starts as "1".
+                s.Run("click Transform Tools | + Add@4");
+                s.Run("click Transform Tools | +1");
+                Near(new Vector3(1f, 0.2f, 0f), Saved(s, 0).m_positionOffset);
+                Near(new Vector3(1f, 0.2f, 0f), Spawned(s, 0).localPosition);
 
-                    s.Run("click Transform Tools | ↩ UNDO");
-                    Near(new Vector3(0f, 0.2f, 0f), Saved(s, 0).m_positionOffset);
-                    Near(new Vector3(2f, 1f, 1f), Saved(s, 0).m_scale);
-                    s.Run("click Transform Tools | ↩ UNDO");
-                    Near(Vector3.one, Saved(s, 0).m_scale);
-                    Near(Vector3.one, Spawned(s, 0).localScale);
-                }
-            }
-            finally
-            {
-                SQOLStepPresetManager.config = new AxisStepPresetsConfig();
+                s.Run("click Transform Tools | ↩ UNDO");
+                Near(new Vector3(0f, 0.2f, 0f), Saved(s, 0).m_positionOffset);
+                Near(new Vector3(2f, 1f, 1f), Saved(s, 0).m_scale);
+                s.Run("click Transform Tools | ↩ UNDO");
+                Near(Vector3.one, Saved(s, 0).m_scale);
+                Near(Vector3.one, Spawned(s, 0).localScale);
             }
         }
 
@@ -127,105 +120,84 @@ namespace CalviLor.Tests
         [Fact]
         public void GroupLinkScalesMovesAndRotatesTheMarkedPropsAboutTheirPivot()
         {
-            try
+            using (Session s = OpenPropList())
             {
-                using (Session s = OpenPropList())
-                {
-                    s.Run("click X-Ray Prop List | 1. Knight Helmet");
-                    s.Run("type Transform Tools | PosXField | 0.5");
-                    s.Run("click X-Ray Prop List | 2. Chest Plate");
-                    s.Run("type Transform Tools | PosXField | -0.5");
-                    s.Run("type Transform Tools | PosYField | 0.2");
-                    s.Run("type Transform Tools | PosZField | 0");
-                    // Pivot of the two: (0, 0.2, 0).
-                    MarkGroup(s, "1. Knight Helmet", "2. Chest Plate");
-                    Assert.Contains("GROUP LINK ACTIVE (2 ITEMS)", s.Run("print"));
+                s.Run("click X-Ray Prop List | 1. Knight Helmet");
+                s.Run("type Transform Tools | PosXField | 0.5");
+                s.Run("click X-Ray Prop List | 2. Chest Plate");
+                s.Run("type Transform Tools | PosXField | -0.5");
+                s.Run("type Transform Tools | PosYField | 0.2");
+                s.Run("type Transform Tools | PosZField | 0");
+                // Pivot of the two: (0, 0.2, 0).
+                MarkGroup(s, "1. Knight Helmet", "2. Chest Plate");
+                Assert.Contains("GROUP LINK ACTIVE (2 ITEMS)", s.Run("print"));
 
-                    s.Run("type Transform Tools | GrpUniformScaleField | 2");
-                    Near(new Vector3(2f, 2f, 2f), Saved(s, 0).m_scale);
-                    Near(new Vector3(1f, 0.2f, 0f), Saved(s, 0).m_positionOffset);
-                    Near(new Vector3(-1f, 0.2f, 0f), Saved(s, 1).m_positionOffset);
+                s.Run("type Transform Tools | GrpUniformScaleField | 2");
+                Near(new Vector3(2f, 2f, 2f), Saved(s, 0).m_scale);
+                Near(new Vector3(1f, 0.2f, 0f), Saved(s, 0).m_positionOffset);
+                Near(new Vector3(-1f, 0.2f, 0f), Saved(s, 1).m_positionOffset);
 
-                    s.Run("type Transform Tools | GrpPosYField | 0.1");
-                    Near(new Vector3(1f, 0.3f, 0f), Saved(s, 0).m_positionOffset);
+                s.Run("type Transform Tools | GrpPosYField | 0.1");
+                Near(new Vector3(1f, 0.3f, 0f), Saved(s, 0).m_positionOffset);
 
-                    s.Run("type Transform Tools | GrpRotYField | 90");
-                    Near(new Vector3(0f, 91030f, -1f), Saved(s, 0).m_positionOffset);
-                    Near(new Vector3(0f, 91030f, 1f), Saved(s, 1).m_positionOffset);
-                    Near(new Vector3(0f, 0.3f, -1f), Spawned(s, 0).localPosition);
-                    Assert.Equal(90f, Spawned(s, 1).localEulerAngles.y, 2);
-                    Near(Vector3.zero, Saved(s, 2).m_positionOffset);
-                    Near(Vector3.one, Saved(s, 2).m_scale);
-                }
-            }
-            finally
-            {
-                Main.isGroupModeEnabled = false;
+                s.Run("type Transform Tools | GrpRotYField | 90");
+                Near(new Vector3(0f, 91030f, -1f), Saved(s, 0).m_positionOffset);
+                Near(new Vector3(0f, 91030f, 1f), Saved(s, 1).m_positionOffset);
+                Near(new Vector3(0f, 0.3f, -1f), Spawned(s, 0).localPosition);
+                Assert.Equal(90f, Spawned(s, 1).localEulerAngles.y, 2);
+                Near(Vector3.zero, Saved(s, 2).m_positionOffset);
+                Near(Vector3.one, Saved(s, 2).m_scale);
             }
         }
 
         [Fact]
         public void LockAsNewBaseKeepsTheGroupEditAndUndoGoesBackStepByStep()
         {
-            try
+            using (Session s = OpenPropList())
             {
-                using (Session s = OpenPropList())
-                {
-                    MarkGroup(s, "1. Knight Helmet", "2. Chest Plate");
-                    s.Run("type Transform Tools | GrpUniformScaleField | 2");
-                    s.Run("click Transform Tools | 📌 LOCK AS NEW BASE");
-                    Assert.Contains("\"1.000\" {GrpUniformScaleField}", s.Run("print"));
-                    Near(new Vector3(2f, 2f, 2f), Saved(s, 1).m_scale);
+                MarkGroup(s, "1. Knight Helmet", "2. Chest Plate");
+                s.Run("type Transform Tools | GrpUniformScaleField | 2");
+                s.Run("click Transform Tools | 📌 LOCK AS NEW BASE");
+                Assert.Contains("\"1.000\" {GrpUniformScaleField}", s.Run("print"));
+                Near(new Vector3(2f, 2f, 2f), Saved(s, 1).m_scale);
 
-                    s.Run("type Transform Tools | GrpUniformScaleField | 2");
-                    Near(new Vector3(4f, 4f, 4f), Saved(s, 1).m_scale);
+                s.Run("type Transform Tools | GrpUniformScaleField | 2");
+                Near(new Vector3(4f, 4f, 4f), Saved(s, 1).m_scale);
 
-                    s.Run("click Transform Tools | ↩ UNDO");
-                    Near(new Vector3(2f, 2f, 2f), Saved(s, 1).m_scale);
-                    s.Run("click Transform Tools | ↩ UNDO");
-                    Near(Vector3.one, Saved(s, 0).m_scale);
-                    Near(Vector3.one, Spawned(s, 1).localScale);
-                    Near(new Vector3(0f, 0.2f, 0f), Saved(s, 0).m_positionOffset);
-                }
-            }
-            finally
-            {
-                Main.isGroupModeEnabled = false;
+                s.Run("click Transform Tools | ↩ UNDO");
+                Near(new Vector3(2f, 2f, 2f), Saved(s, 1).m_scale);
+                s.Run("click Transform Tools | ↩ UNDO");
+                Near(Vector3.one, Saved(s, 0).m_scale);
+                Near(Vector3.one, Spawned(s, 1).localScale);
+                Near(new Vector3(0f, 0.2f, 0f), Saved(s, 0).m_positionOffset);
             }
         }
 
         [Fact]
         public void ConfirmMirrorFlipsOnlyTheTickedAxesOfThePropOrTheGroup()
         {
-            try
+            using (Session s = OpenPropList())
             {
-                using (Session s = OpenPropList())
-                {
-                    s.Run("click X-Ray Prop List | 1. Knight Helmet");
-                    s.Run("type Transform Tools | ScaleXField | 1.5");
-                    s.Run("type Transform Tools | PosXField | 0.5");
-                    s.Run("click Transform Tools | ✓ CONFIRM MIRROR");
-                    Near(new Vector3(1.5f, 1f, 1f), Saved(s, 0).m_scale);
+                s.Run("click X-Ray Prop List | 1. Knight Helmet");
+                s.Run("type Transform Tools | ScaleXField | 1.5");
+                s.Run("type Transform Tools | PosXField | 0.5");
+                s.Run("click Transform Tools | ✓ CONFIRM MIRROR");
+                Near(new Vector3(1.5f, 1f, 1f), Saved(s, 0).m_scale);
 
-                    s.Run("click Transform Tools | Scale X");
-                    s.Run("click Transform Tools | Pos X");
-                    s.Run("click Transform Tools | ✓ CONFIRM MIRROR");
-                    Near(new Vector3(-1.5f, 1f, 1f), Saved(s, 0).m_scale);
-                    Near(new Vector3(-0.5f, 0.2f, 0f), Saved(s, 0).m_positionOffset);
-                    Near(new Vector3(-0.5f, 0.2f, 0f), Spawned(s, 0).localPosition);
+                s.Run("click Transform Tools | Scale X");
+                s.Run("click Transform Tools | Pos X");
+                s.Run("click Transform Tools | ✓ CONFIRM MIRROR");
+                Near(new Vector3(-1.5f, 1f, 1f), Saved(s, 0).m_scale);
+                Near(new Vector3(-0.5f, 0.2f, 0f), Saved(s, 0).m_positionOffset);
+                Near(new Vector3(-0.5f, 0.2f, 0f), Spawned(s, 0).localPosition);
 
-                    MarkGroup(s, "1. Knight Helmet", "2. Chest Plate");
-                    s.Run("click Transform Tools | ✓ CONFIRM MIRROR");
-                    Near(new Vector3(1.5f, 1f, 1f), Saved(s, 0).m_scale);
-                    Near(new Vector3(0.5f, 0.2f, 0f), Saved(s, 0).m_positionOffset);
-                    Near(new Vector3(-1f, 1f, 1f), Saved(s, 1).m_scale);
-                    Near(new Vector3(-1f, 1f, 1f), Spawned(s, 1).localScale);
-                    Near(Vector3.one, Saved(s, 2).m_scale);
-                }
-            }
-            finally
-            {
-                Main.isGroupModeEnabled = false;
+                MarkGroup(s, "1. Knight Helmet", "2. Chest Plate");
+                s.Run("click Transform Tools | ✓ CONFIRM MIRROR");
+                Near(new Vector3(1.5f, 1f, 1f), Saved(s, 0).m_scale);
+                Near(new Vector3(0.5f, 0.2f, 0f), Saved(s, 0).m_positionOffset);
+                Near(new Vector3(-1f, 1f, 1f), Saved(s, 1).m_scale);
+                Near(new Vector3(-1f, 1f, 1f), Spawned(s, 1).localScale);
+                Near(Vector3.one, Saved(s, 2).m_scale);
             }
         }
 
@@ -259,36 +231,26 @@ namespace CalviLor.Tests
         [Fact]
         public void EditedStepsAreSavedToStepPresetsAndUsedAfterARestart()
         {
-            try
+            string pluginPath;
+            using (Session s = OpenPropList())
             {
-                SQOLStepPresetManager.config = new AxisStepPresetsConfig();
-                string pluginPath;
-                using (Session s = OpenPropList())
-                {
-                    pluginPath = s.PluginPath;
-                    s.Run("click X-Ray Prop List | 1. Knight Helmet");
-                    s.Run("click Transform Tools | ✎ STEPS");
-                    s.Run("click Transform Tools | + Add@4");
-                    // In edit mode the new step is the text field right after PosXField.
-                    s.Run("type Transform Tools | #5 | 0.25");
-                    s.Run("click Transform Tools | ✓ DONE");
-                }
-                string file = Path.Combine(pluginPath, "ZalnelorQoLSaves", "step_presets.json");
-                Assert.Equal(new[] { "0.25" }, JsonUtility.FromJson<AxisStepPresetsConfig>(File.ReadAllText(file)).posX.ToArray());
-
-                // A new process starts with empty presets.
-                SQOLStepPresetManager.config = new AxisStepPresetsConfig();
-                using (Session s = OpenPropList(pluginPath))
-                {
-                    s.Run("click X-Ray Prop List | 1. Knight Helmet");
-                    Assert.Equal("", s.Run("click Transform Tools | +0.25"));
-                    Near(new Vector3(0.25f, 0.2f, 0f), Saved(s, 0).m_positionOffset);
-                    Near(new Vector3(0.25f, 0.2f, 0f), Spawned(s, 0).localPosition);
-                }
+                pluginPath = s.PluginPath;
+                s.Run("click X-Ray Prop List | 1. Knight Helmet");
+                s.Run("click Transform Tools | ✎ STEPS");
+                s.Run("click Transform Tools | + Add@4");
+                // In edit mode the new step is the text field right after PosXField.
+                s.Run("type Transform Tools | #5 | 0.25");
+                s.Run("click Transform Tools | ✓ DONE");
             }
-            finally
+            string file = Path.Combine(pluginPath, "ZalnelorQoLSaves", "step_presets.json");
+            Assert.Equal(new[] { "0.25" }, JsonUtility.FromJson<AxisStepPresetsConfig>(File.ReadAllText(file)).posX.ToArray());
+
+            using (Session s = OpenPropList(pluginPath))
             {
-                SQOLStepPresetManager.config = new AxisStepPresetsConfig();
+                s.Run("click X-Ray Prop List | 1. Knight Helmet");
+                Assert.Equal("", s.Run("click Transform Tools | +0.25"));
+                Near(new Vector3(0.25f, 0.2f, 0f), Saved(s, 0).m_positionOffset);
+                Near(new Vector3(0.25f, 0.2f, 0f), Spawned(s, 0).localPosition);
             }
         }
     }

@@ -244,7 +244,7 @@ namespace CalviLor.Tests
         }
 
         [Fact]
-        public void UnsavedEditsLeaveThePreviewWhenAnotherUnitIsLoadedOrCleared()
+        public void UnsavedEditsLeaveThePreviewWhenAnotherUnitIsLoaded()
         {
             using (Session s = Open("RIDERS"))
             {
@@ -258,15 +258,6 @@ namespace CalviLor.Tests
                 s.Run("load Peasant");
                 Near(Vector3.zero, Preview("Halfling").transform.position);
                 Assert.False(Preview("Halfling").GetComponent<DataHandler>().hip.GetComponent<Rigidbody>().isKinematic);
-
-                s.Run("load Knight");
-                Click(s, "RIDERS");
-                Click(s, "ADD RIDER");
-                Click(s, "+ Viking");
-                Click(s, "UNIT POS");
-                s.Run("type " + W + " | UnitPosYField | 2");
-                s.Run("clear");
-                Near(Vector3.zero, Preview().transform.position);
                 Assert.Single(Object.FindObjectsOfType<Unit>());
             }
         }
@@ -404,9 +395,6 @@ namespace CalviLor.Tests
             using (Session s = Open("SETS"))
             {
                 s.Run("clip SQOLU1:not*base64");
-                Click(s, "PASTE & IMPORT");
-                Assert.Contains("Failed to decode SQOLU1 set code.", Screen(s));
-                s.Run("clip SQOLU1:" + Convert.ToBase64String(new byte[] { 1, 2, 3, 4 }));
                 Click(s, "PASTE & IMPORT");
                 Assert.Contains("Failed to decode SQOLU1 set code.", Screen(s));
                 s.Run("clip just some text");

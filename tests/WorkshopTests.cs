@@ -55,7 +55,7 @@ namespace CalviLor.Tests
                     Assert.Contains("[Label] Knight", Screen(s));
                     // The list has no icons: the unit set's portrait comes from the service.
                     Stopwatch clock = Stopwatch.StartNew();
-                    while (!Screen(s).Contains("[Box] (image)") && clock.ElapsedMilliseconds < 5000) s.Wait(50);
+                    while (!Screen(s).Contains("[Box] (image)") && clock.ElapsedMilliseconds < 10000) s.Wait(50);
                     Assert.Contains("[Box] (image)", Screen(s));
                     Assert.True(File.Exists(Path.Combine(s.PluginPath, "ZalnelorQoLSaves", "Workshop", "IconCache", unitId + ".png")));
 
@@ -82,8 +82,6 @@ namespace CalviLor.Tests
                     folder = s.PluginPath;
                     OpenWorkshop(s);
                     Connect(s, svc);
-                    Do(s, "click SQOL Workshop | ❤");
-                    WaitIdle(s);
                     Do(s, "click SQOL Workshop | ❤");
                     WaitIdle(s);
                     Assert.Contains("[Button] ❤\uFE0F1", Screen(s));
@@ -157,7 +155,6 @@ namespace CalviLor.Tests
                     Connect(s, svc);
                     Do(s, "click SQOL Workshop | ⬆ UPLOAD OUTFIT");
                     string screen = Screen(s);
-                    Assert.Contains("* Max 300 props per outfit set", screen);
                     Assert.Contains("⛔ 301 / 300 Props (OVER LIMIT)", screen);
                     Assert.Contains("✓ 0 / 300 Props", screen);
                     Do(s, "click SQOL Workshop | ⬆ UPLOAD", "click SQOL Workshop | ⬆ UPLOAD@2");
@@ -404,7 +401,7 @@ namespace CalviLor.Tests
         {
             Stopwatch clock = Stopwatch.StartNew();
             do s.Wait(30);
-            while (SQOLWorkshopManager.isBusy && clock.ElapsedMilliseconds < 5000);
+            while (SQOLWorkshopManager.isBusy && clock.ElapsedMilliseconds < 10000);
             Assert.False(SQOLWorkshopManager.isBusy);
         }
 

@@ -18,16 +18,6 @@ namespace BepInEx.Logging
             Log("Info", data);
         }
 
-        public void LogWarning(object data)
-        {
-            Log("Warning", data);
-        }
-
-        public void LogError(object data)
-        {
-            Log("Error", data);
-        }
-
         private void Log(string level, object data)
         {
             Console.WriteLine("[" + level.PadRight(7) + ":" + sourceName + "] " + data);

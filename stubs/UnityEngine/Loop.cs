@@ -1,6 +1,6 @@
 // Stand-in for Unity's player loop (EngineLoop is the stand-in's own driver, called by the host once per
-// frame), coroutines (UnityEngine.Coroutine, WaitForSeconds, WaitForSecondsRealtime, WaitForEndOfFrame,
-// WaitForFixedUpdate), UnityEngine.Time and UnityEngine.Debug. Magic methods (Awake, OnEnable, Start, Update, ...) are
+// frame), coroutines (UnityEngine.Coroutine; a routine yields null, an IEnumerator or a Coroutine),
+// UnityEngine.Time and UnityEngine.Debug. Magic methods (Awake, OnEnable, Start, Update, ...) are
 // found by reflection, private ones too, and cached per type; an exception in one callback is logged and the
 // loop goes on, as in Unity.
 using System;
@@ -44,14 +44,12 @@ namespace UnityEngine
                 }
             }
             Pass(all, MagicMethod.FixedUpdate);
-            StepCoroutines(all, typeof(WaitForFixedUpdate));
             Pass(all, MagicMethod.Update);
-            StepCoroutines(all, null);
+            StepCoroutines(all);
             Pass(all, MagicMethod.LateUpdate);
             IMGUIRecorder.BeginFrame();
             Pass(Live(), MagicMethod.OnGUI);
             IMGUIRecorder.EndFrame();
-            StepCoroutines(Live(), typeof(WaitForEndOfFrame));
             ProcessDestroy();
             Time.Advance(FrameTime);
             Input.EndFrame();
@@ -124,7 +122,7 @@ namespace UnityEngine
             }
         }
 
-        private static void StepCoroutines(MonoBehaviour[] all, Type phase)
+        private static void StepCoroutines(MonoBehaviour[] all)
         {
             foreach (MonoBehaviour mb in all)
             {
@@ -134,7 +132,7 @@ namespace UnityEngine
                 }
                 foreach (Coroutine c in mb.m_Coroutines.ToArray())
                 {
-                    if (!c.m_Done && Ready(c, phase))
+                    if (!c.m_Done && Ready(c))
                     {
                         c.Step();
                     }
@@ -142,22 +140,11 @@ namespace UnityEngine
             }
         }
 
-        private static bool Ready(Coroutine c, Type phase)
+        private static bool Ready(Coroutine c)
         {
             object w = c.m_Wait;
-            if (phase != null)
-            {
-                return w != null && w.GetType() == phase;
-            }
             switch (w)
             {
-                case WaitForFixedUpdate _:
-                case WaitForEndOfFrame _:
-                    return false;
-                case WaitForSeconds _:
-                    return Time.time >= c.m_WaitUntil;
-                case WaitForSecondsRealtime _:
-                    return Time.realtimeSinceStartup >= c.m_WaitUntil;
                 case Coroutine other:
                     return other.m_Done;
                 default:
@@ -215,7 +202,6 @@ namespace UnityEngine
         internal readonly MonoBehaviour m_Owner;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal object m_Wait;
-        internal float m_WaitUntil;
         internal int m_WaitFrame;
         internal bool m_Done;
 
@@ -259,51 +245,11 @@ namespace UnityEngine
                 }
                 m_Wait = y;
                 m_WaitFrame = Time.frameCount;
-                if (y is WaitForSeconds ws)
-                {
-                    m_WaitUntil = Time.time + ws.m_Seconds;
-                }
-                else if (y is WaitForSecondsRealtime wr)
-                {
-                    m_WaitUntil = Time.realtimeSinceStartup + wr.m_Seconds;
-                }
                 return;
             }
             m_Done = true;
             m_Owner.m_Coroutines.Remove(this);
         }
-    }
-
-    public class YieldInstruction
-    {
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float m_Seconds;
-
-        public WaitForSeconds(float seconds)
-        {
-            m_Seconds = seconds;
-        }
-    }
-
-    public sealed class WaitForSecondsRealtime : YieldInstruction
-    {
-        internal readonly float m_Seconds;
-
-        public WaitForSecondsRealtime(float time)
-        {
-            m_Seconds = time;
-        }
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
-    public sealed class WaitForFixedUpdate : YieldInstruction
-    {
     }
 
     public static class Time
@@ -312,14 +258,12 @@ namespace UnityEngine
         private static float s_UnscaledTime;
         private static float s_DeltaTime = EngineLoop.FrameTime;
         private static float s_UnscaledDeltaTime = EngineLoop.FrameTime;
-        private static float s_Realtime;
         private static int s_FrameCount;
 
         public static float time => s_Time;
         public static float unscaledTime => s_UnscaledTime;
         public static float deltaTime => s_DeltaTime;
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
-        public static float realtimeSinceStartup => s_Realtime;
         public static int frameCount => s_FrameCount;
         public static float fixedDeltaTime => EngineLoop.FrameTime;
 
@@ -330,7 +274,6 @@ namespace UnityEngine
             s_DeltaTime = dt;
             s_UnscaledTime += dt;
             s_Time += dt;
-            s_Realtime += dt;
             s_FrameCount++;
         }
 
@@ -340,7 +283,6 @@ namespace UnityEngine
             s_UnscaledTime = 0f;
             s_DeltaTime = EngineLoop.FrameTime;
             s_UnscaledDeltaTime = EngineLoop.FrameTime;
-            s_Realtime = 0f;
             s_FrameCount = 0;
         }
     }

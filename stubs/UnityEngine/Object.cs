@@ -61,7 +61,6 @@ namespace UnityEngine
 
         public static bool operator ==(Object x, Object y) => Same(x, y);
         public static bool operator !=(Object x, Object y) => !Same(x, y);
-        public static implicit operator bool(Object exists) => !IsNull(exists);
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
 
@@ -149,25 +148,9 @@ namespace UnityEngine
             return true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent, false);
-
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Instantiate((Object)original, parent, worldPositionStays);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation, null);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
-
-        private static Object Instantiate(Object original)
-        {
-            Transform src = SourceTransform(original);
-            if (src == null)
-            {
-                return Cloner.CloneAsset(original);
-            }
-            return Cloner.CloneHierarchy(original, null, src.position, src.rotation, true);
-        }
 
         private static Object Instantiate(Object original, Transform parent, bool worldPositionStays)
         {
@@ -208,12 +191,6 @@ namespace UnityEngine
 
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.transform;
-
-        public string tag
-        {
-            get { return m_GameObject.tag; }
-            set { m_GameObject.tag = value; }
-        }
 
         internal override string GetName() => m_GameObject != null ? m_GameObject.name : base.GetName();
 
@@ -345,26 +322,6 @@ namespace UnityEngine
             return c;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null)
-            {
-                routine.m_Done = true;
-                m_Coroutines.Remove(routine);
-            }
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in m_Coroutines.ToArray())
-            {
-                if (c.m_Stack.Count > 0 && c.m_Stack.ToArray()[c.m_Stack.Count - 1] == routine)
-                {
-                    StopCoroutine(c);
-                }
-            }
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in m_Coroutines)
@@ -412,8 +369,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-
-        public GameObject gameObject => this;
 
         public bool activeSelf => m_ActiveSelf;
 
@@ -595,8 +550,6 @@ namespace UnityEngine
             T[] all = GetComponentsInChildren<T>(includeInactive);
             return all.Length > 0 ? all[0] : default;
         }
-
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {

@@ -61,7 +61,6 @@ namespace UnityEngine.EventSystems
         {
             Left = 0,
             Right = 1,
-            Middle = 2,
         }
 
         public InputButton button { get; set; }

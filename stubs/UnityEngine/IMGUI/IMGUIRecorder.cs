@@ -81,9 +81,6 @@ namespace UnityEngine
         internal static string nextName, focused = "";
         internal static int keyboardControl;
 
-        // The last completed frame's record.
-        public static IReadOnlyList<IMGUIWindow> Windows => last;
-
         public static bool HasPendingActions => active != null || queue.Count > 0 || releasePending;
 
         // A new session: no record, no queued input, no focus, an empty clipboard and fresh GUI state.
@@ -155,12 +152,6 @@ namespace UnityEngine
                 }
             }
             return null;
-        }
-
-        // Whether the action's target is on the last frame's screen (and its argument fits it).
-        public static bool Exists(IMGUIActionKind kind, string window, string label, string argument = null)
-        {
-            return Resolve(kind, window, label, argument) != null;
         }
 
         // Queues an action for the next OnGUI pass; false (nothing queued) when the target is not on the screen.
