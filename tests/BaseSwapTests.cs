@@ -20,10 +20,10 @@ namespace CalviLor.Tests
             return s;
         }
 
-        /// <summary>The base the editor's preview unit is built from, told by its body material ("Giant Body").</summary>
-        private static string SpawnedBase()
+        /// <summary>The base the only unit on the scene (or the one of that name) is built from, told by its body material ("Giant Body").</summary>
+        private static string SpawnedBase(string name = null)
         {
-            Unit unit = Object.FindObjectsOfType<Unit>().Single();
+            Unit unit = Object.FindObjectsOfType<Unit>().Single(u => name == null || u.name == name);
             return unit.GetComponentsInChildren<Renderer>(true).First().sharedMaterials[0].name.Replace(" Body", "");
         }
 
@@ -64,11 +64,24 @@ namespace CalviLor.Tests
                 Assert.Equal(own, EditorBases(s));
                 Assert.Equal(new[] { "1. Humanoid", "2. Halfling", "3. Horse", "✓ 4. Giant [ACTIVE]" }, BaseRows());
 
-                // The native base in whose blueprint the Giant was swapped spawns itself again.
+                // The editor's test, the saved unit placed on the board and the saved unit loaded again stand on the Giant.
+                s.Run("test");
+                Assert.Equal("Giant", SpawnedBase());
+                s.Run("stoptest");
+                s.Run("save GiantKnight");
+                s.Run("place GiantKnight 5 5");
+                Assert.Equal("Giant", SpawnedBase("GiantKnight"));
+                s.Run("load Knight");
+                s.Run("load GiantKnight");
+                Assert.Equal(new[] { "1. Humanoid", "2. Halfling", "3. Horse", "✓ 4. Giant [ACTIVE]" }, BaseRows());
+
+                // The native base in whose blueprint the Giant was swapped spawns itself again, and is what the test spawns.
                 s.Run("click " + W + " | 1. Humanoid");
-                Assert.Equal("Humanoid", SpawnedBase());
+                Assert.Equal("Humanoid", SpawnedBase("Humanoid"));
                 Assert.Equal(own, EditorBases(s));
                 Assert.Equal(new[] { "✓ 1. Humanoid [ACTIVE]", "2. Halfling", "3. Horse", "4. Giant" }, BaseRows());
+                s.Run("test");
+                Assert.Equal("Humanoid", SpawnedBase("GiantKnight"));
             }
         }
 

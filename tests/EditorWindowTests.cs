@@ -62,6 +62,16 @@ namespace CalviLor.Tests
 
                 s.Run("click " + List + " | END");
                 Assert.Contains("SELECTED: Gauntlets", s.Run("print"));
+                // END scrolls to the end of the cards: the last card and row show, also after the wheel pulls
+                // the list past its end (the colour page hides the catalog, looked for again after 0.5 s).
+                Assert.True(Control(List, "#3 Gauntlets").InView);
+                s.Run("click " + List + " | COLOR");
+                s.Run("frames 40");
+                s.Run("mouse 700 500");
+                s.Run("wheel -20");
+                Assert.True(Control(List, "#3 Gauntlets").InView);
+                s.Run("click " + List + " | LIST");
+                Assert.True(Control(List, "3. Gauntlets").InView);
             }
         }
 

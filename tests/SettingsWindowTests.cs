@@ -108,9 +108,11 @@ namespace CalviLor.Tests
                 s.Run("click QoL Hub | Camera Tools");
                 s.Run("drag Camera Tools | -500 -300");
                 s.Run("drag QoL Hub | -100 40");
+                s.Run("drag UI Theme Settings | -300 200");
                 Assert.Contains("\"Camera Tools\" id=2007 at 1165,305 ", s.Run("print"));
                 s.Run("click UI Theme Settings | RESET WINDOW POSITIONS");
                 string screen = s.Run("print");
+                Assert.Contains("\"UI Theme Settings\" id=2008 at 980,100 ", screen);
                 Assert.Contains("\"Camera Tools\" id=2007 at 1665,605 ", screen);
                 Assert.Contains("\"QoL Hub\" id=1003 at 1705,50 ", screen);
             }

@@ -42,6 +42,8 @@ namespace Landfall.TABS.UnitEditor
         private int currentUnitBase;
         private UnitBlueprint loadedUnit;
         private GameObject[] spawnedBase;
+        // The base prefab the unit was last spawned on: GetBlueprint exports it.
+        private GameObject spawnedBasePrefab;
         private bool m_hasRider;
         private DatabaseID m_currentRider;
         private Texture2D currentIcon;
@@ -202,6 +204,7 @@ namespace Landfall.TABS.UnitEditor
                 baseBlueprint.SetCustomRider(m_currentRider);
             }
             Unit unit = null;
+            spawnedBasePrefab = baseBlueprint.UnitBase;
             spawnedBase = baseBlueprint.Spawn(UnitSpawnPoint.position, UnitSpawnPoint.rotation, currentTeam, ref unit, 1f, false, true);
             baseBlueprint.SetNoCustomRider();
             foreach (EquipedClothingWrapper wrapper in equipedClothes)
@@ -269,7 +272,7 @@ namespace Landfall.TABS.UnitEditor
             bp.name = unitName;
             bp.Entity = new DatabaseEntity { GUID = sameUnit ? loadedUnit.Entity.GUID : new DatabaseID(), Name = unitName };
             bp.UnitDescription = UIManager.GetUnitDescrption();
-            bp.UnitBase = UnitBases[Mathf.Clamp(currentUnitBase, 0, UnitBases.Length - 1)].UnitBaseBlueprint.UnitBase;
+            bp.UnitBase = spawnedBasePrefab != null ? spawnedBasePrefab : UnitBases[Mathf.Clamp(currentUnitBase, 0, UnitBases.Length - 1)].UnitBaseBlueprint.UnitBase;
             bp.m_props = new CharacterItem[equipedClothes.Count];
             bp.m_propData = new PropItemData[equipedClothes.Count];
             for (int i = 0; i < equipedClothes.Count; i++)

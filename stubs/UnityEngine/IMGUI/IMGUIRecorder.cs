@@ -78,6 +78,8 @@ namespace UnityEngine
         private static bool releasePending;
         internal static Vector2 mouse, clip;
         internal static Rect lastRect = new Rect(0f, 0f, 1f, 1f);
+        private static readonly List<Action> deferred = new List<Action>();
+        private static readonly Dictionary<int, (Vector2 Size, Vector2 Moved)> settled = new Dictionary<int, (Vector2 Size, Vector2 Moved)>();
         internal static string nextName, focused = "";
         internal static int keyboardControl;
 
@@ -88,6 +90,8 @@ namespace UnityEngine
         {
             last = new List<IMGUIWindow>();
             queue.Clear();
+            deferred.Clear();
+            settled.Clear();
             active = null;
             releasePending = false;
             focused = "";
@@ -125,6 +129,11 @@ namespace UnityEngine
 
         public static void EndFrame()
         {
+            Color content = GUI.contentColor, background = GUI.backgroundColor;
+            for (int i = 0; i < deferred.Count; i++) deferred[i]();
+            deferred.Clear();
+            GUI.contentColor = content;
+            GUI.backgroundColor = background;
             last = frame ?? new List<IMGUIWindow>();
             frame = null;
             win = screenWin = null;
@@ -399,17 +408,33 @@ namespace UnityEngine
             Event.current.Use();
         }
 
+        // GUILayout.Window: as in Unity, the window's function runs after the OnGUI pass (EndFrame), so what it
+        // writes to the caller's rect is what the next call passes in. The call returns that rect grown to what
+        // the content needed in the last pass (it never shrinks) and moved by a drag taken in the last pass.
         internal static Rect Window(int id, Rect rect, GUI.WindowFunction func, string title, GUIStyle style)
         {
+            if (settled.TryGetValue(id, out (Vector2 Size, Vector2 Moved) last))
+            {
+                rect.width = Math.Max(rect.width, last.Size.x);
+                rect.height = Math.Max(rect.height, last.Size.y);
+                rect.x += last.Moved.x;
+                rect.y += last.Moved.y;
+                settled[id] = (last.Size, Vector2.zero);
+            }
+            // Unity runs a window's function with the colours of the GUI.Window call.
+            Color content = GUI.contentColor, background = GUI.backgroundColor;
+            deferred.Add(() => RunWindow(id, rect, func, title, style, content, background));
+            return rect;
+        }
+
+        private static void RunWindow(int id, Rect rect, GUI.WindowFunction func, string title, GUIStyle style, Color content, Color background)
+        {
             if (frame == null) frame = new List<IMGUIWindow>();
-            IMGUIWindow saveWin = win;
-            List<Group> saveStack = stack;
-            Vector2 saveClip = clip;
             bool bare = ReferenceEquals(style, GUIStyle.none);
             float pad = bare ? 0f : 6f, top = bare ? 0f : 20f;
-            win = new IMGUIWindow { Id = id, Title = title ?? "", Rect = rect, ContentColor = GUI.contentColor, BackgroundColor = GUI.backgroundColor, Background = style?.normal.background };
-            // Unity runs a window's function with the colours of the GUI.Window call and gives the caller its own back.
-            Color saveContent = GUI.contentColor, saveBackground = GUI.backgroundColor;
+            win = new IMGUIWindow { Id = id, Title = title ?? "", Rect = rect, ContentColor = content, BackgroundColor = background, Background = style?.normal.background };
+            GUI.contentColor = content;
+            GUI.backgroundColor = background;
             frame.Add(win);
             stack = new List<Group> { new Group { X = pad, Y = top, Width = rect.width - 2f * pad } };
             clip = new Vector2(rect.x, rect.y);
@@ -418,26 +443,20 @@ namespace UnityEngine
             {
                 func(id);
             }
-            finally
+            catch (Exception e)
             {
-                // Like GUILayout.Window, the window grows to fit its content (it never shrinks).
-                Group root = stack[0];
-                rect.width = Math.Max(rect.width, root.Cross + 2f * pad);
-                rect.height = Math.Max(rect.height, top + root.Cursor + pad);
-                // GUI.DragWindow took the drag aimed at this window: the window comes back moved.
-                if (active != null && active.Kind == IMGUIActionKind.Drag && active.Used && active.WindowId == id)
-                {
-                    rect.x += active.Delta.x;
-                    rect.y += active.Delta.y;
-                }
-                win.Rect = rect;
-                win = saveWin;
-                stack = saveStack;
-                clip = saveClip;
-                GUI.contentColor = saveContent;
-                GUI.backgroundColor = saveBackground;
+                Debug.LogException(e);
             }
-            return rect;
+            Group root = stack[0];
+            Vector2 size = new Vector2(root.Cross + 2f * pad, top + root.Cursor + pad);
+            // GUI.DragWindow took the drag aimed at this window: the next call returns the window moved.
+            bool dragged = active != null && active.Kind == IMGUIActionKind.Drag && active.Used && active.WindowId == id;
+            settled[id] = (size, dragged ? active.Delta : Vector2.zero);
+            rect.width = Math.Max(rect.width, size.x);
+            rect.height = Math.Max(rect.height, size.y);
+            win.Rect = rect;
+            win = null;
+            stack = null;
         }
 
         private static void EnsureWindow()
@@ -521,6 +540,9 @@ namespace UnityEngine
             float w = ChildWidth(options);
             int index = win.viewports.Count;
             if (active != null && active.WindowId == win.Id && active.ScrollIndex == index) pos = active.ScrollTo;
+            // As in Unity, the position stays within the content (its height as the last pass laid it out).
+            IMGUIWindow before = last.Find(w => w.Id == win.Id);
+            if (before != null && index < before.contents.Count) pos.y = Math.Min(pos.y, before.contents[index] - before.viewports[index].height);
             pos = new Vector2(Math.Max(0f, pos.x), Math.Max(0f, pos.y));
             win.viewports.Add(new Rect());
             win.scrolls.Add(pos);
