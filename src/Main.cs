@@ -327,6 +327,9 @@ namespace CalviLor
                 SQOLUnitModeManager.InvalidateUnitPickerCache(bp);
                 
                 SQOLUnitModeManager.RefreshPlacedSandboxUnitsForBlueprint(bp);
+
+                // The editor's prop nicknames are filed under the unit as saved; a unit left with none drops its record.
+                SQOLUnitAliasManager.SaveUnitRecord(guid, name, Instance.BuildCurrentAliasSlots(Instance.GetCachedEditorManager()));
             }
             catch (Exception)
             {

@@ -103,6 +103,14 @@ namespace CalviLor
             }
             else
             {
+                // The selected prop's nickname, shown in the X-Ray Prop List; a blank one removes it.
+                GUILayout.BeginHorizontal();
+                GUILayout.Label("NICKNAME:", GUILayout.Width(72));
+                GUI.SetNextControlName("PropAliasField");
+                string alias = GUILayout.TextField(GetPropAlias(lastSelectedWrapper), GUILayout.Height(21));
+                if (alias != GetPropAlias(lastSelectedWrapper)) SetPropAlias(lastSelectedWrapper, alias);
+                GUILayout.EndHorizontal();
+
                 GUILayout.Space(5);
                 GUILayout.Label("PROP SCALE (X, Y, Z)");
                 DrawAxisControl("X:", "ScaleXField", "ScaleX", ref scaleX, -10f, 10f, 0);

@@ -239,7 +239,7 @@ namespace CalviLor.Tests
                 s.Run("click Transform Tools | ✎ STEPS");
                 s.Run("click Transform Tools | + Add@4");
                 // In edit mode the new step is the text field right after PosXField.
-                s.Run("type Transform Tools | #5 | 0.25");
+                s.Run("type Transform Tools | #6 | 0.25");
                 s.Run("click Transform Tools | ✓ DONE");
             }
             string file = Path.Combine(pluginPath, "ZalnelorQoLSaves", "step_presets.json");
@@ -251,6 +251,40 @@ namespace CalviLor.Tests
                 Assert.Equal("", s.Run("click Transform Tools | +0.25"));
                 Near(new Vector3(0.25f, 0.2f, 0f), Saved(s, 0).m_positionOffset);
                 Near(new Vector3(0.25f, 0.2f, 0f), Spawned(s, 0).localPosition);
+            }
+        }
+
+        [Fact]
+        public void ANicknameTypedForTheSelectedPropIsListedFoundAndKeptWithTheSavedUnit()
+        {
+            using (Session s = OpenPropList())
+            {
+                string names = Path.Combine(s.PluginPath, "ZalnelorQoLSaves", "unit_prop_names.json");
+                s.Run("click QoL Hub | Transform");
+                s.Run("click X-Ray Prop List | 2. Chest Plate");
+                s.Run("type Transform Tools | PropAliasField | Iron Chest");
+                s.Run("type X-Ray Prop List | PropListSearchField | iron");
+                string screen = s.Run("print");
+                Assert.Contains("[Button] 2. Iron Chest [Chest Plate]", screen);
+                Assert.DoesNotContain("1. Knight Helmet", screen);
+                s.Run("click X-Ray Prop List | X");
+
+                // The game's save files the nickname under the unit; loading the unit puts it back on the same prop.
+                s.Run("save NickKnight");
+                Assert.Contains("\"alias\": \"Iron Chest\"", File.ReadAllText(names));
+                s.Run("load Knight");
+                s.Run("frames 15");
+                Assert.Contains("[Button] 2. Chest Plate", s.Run("print"));
+                s.Run("load NickKnight");
+                s.Run("frames 15");
+                Assert.Contains("[Button] 2. Iron Chest [Chest Plate]", s.Run("print"));
+
+                // A blank nickname removes it; the unit saved again without one drops its record.
+                s.Run("click X-Ray Prop List | 2. Iron Chest [Chest Plate]");
+                s.Run("type Transform Tools | PropAliasField |");
+                Assert.Contains("[Button] 2. Chest Plate", s.Run("print"));
+                s.Run("save");
+                Assert.DoesNotContain("NickKnight", File.ReadAllText(names));
             }
         }
     }
