@@ -107,8 +107,9 @@ namespace CalviLor
                 GUILayout.BeginHorizontal();
                 GUILayout.Label("NICKNAME:", GUILayout.Width(72));
                 GUI.SetNextControlName("PropAliasField");
-                string alias = GUILayout.TextField(GetPropAlias(lastSelectedWrapper), GUILayout.Height(21));
-                if (alias != GetPropAlias(lastSelectedWrapper)) SetPropAlias(lastSelectedWrapper, alias);
+                string alias = GetPropAlias(lastSelectedWrapper);
+                string typedAlias = GUILayout.TextField(alias, GUILayout.Height(21));
+                if (typedAlias != alias) SetPropAlias(lastSelectedWrapper, typedAlias);
                 GUILayout.EndHorizontal();
 
                 GUILayout.Space(5);

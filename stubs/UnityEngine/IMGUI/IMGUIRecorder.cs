@@ -413,13 +413,13 @@ namespace UnityEngine
         // the content needed in the last pass (it never shrinks) and moved by a drag taken in the last pass.
         internal static Rect Window(int id, Rect rect, GUI.WindowFunction func, string title, GUIStyle style)
         {
-            if (settled.TryGetValue(id, out (Vector2 Size, Vector2 Moved) last))
+            if (settled.TryGetValue(id, out (Vector2 Size, Vector2 Moved) was))
             {
-                rect.width = Math.Max(rect.width, last.Size.x);
-                rect.height = Math.Max(rect.height, last.Size.y);
-                rect.x += last.Moved.x;
-                rect.y += last.Moved.y;
-                settled[id] = (last.Size, Vector2.zero);
+                rect.width = Math.Max(rect.width, was.Size.x);
+                rect.height = Math.Max(rect.height, was.Size.y);
+                rect.x += was.Moved.x;
+                rect.y += was.Moved.y;
+                settled[id] = (was.Size, Vector2.zero);
             }
             // Unity runs a window's function with the colours of the GUI.Window call.
             Color content = GUI.contentColor, background = GUI.backgroundColor;
@@ -541,7 +541,7 @@ namespace UnityEngine
             int index = win.viewports.Count;
             if (active != null && active.WindowId == win.Id && active.ScrollIndex == index) pos = active.ScrollTo;
             // As in Unity, the position stays within the content (its height as the last pass laid it out).
-            IMGUIWindow before = last.Find(w => w.Id == win.Id);
+            IMGUIWindow before = last.Find(x => x.Id == win.Id);
             if (before != null && index < before.contents.Count) pos.y = Math.Min(pos.y, before.contents[index] - before.viewports[index].height);
             pos = new Vector2(Math.Max(0f, pos.x), Math.Max(0f, pos.y));
             win.viewports.Add(new Rect());
