@@ -513,10 +513,11 @@ namespace CalviLor
                         }
                         else
                         {
-                            // Each call turns at most mountedAimTurnSpeed × fixedDeltaTime
-                            // degrees: 180 × 0.02 allows 3.6 degrees. This method runs from both
-                            // FixedUpdate and LateUpdate.
-                            currentMountedAimLocalRot = Quaternion.RotateTowards(currentMountedAimLocalRot, targetLocalAimRot, cfg.mountedAimTurnSpeed * Time.fixedDeltaTime);
+                            // Each rendered frame turns at most mountedAimTurnSpeed × deltaTime
+                            // degrees. This method runs from both FixedUpdate and LateUpdate;
+                            // only the LateUpdate call advances the turn.
+                            float aimStep = Time.inFixedTimeStep ? 0f : cfg.mountedAimTurnSpeed * Time.deltaTime;
+                            currentMountedAimLocalRot = Quaternion.RotateTowards(currentMountedAimLocalRot, targetLocalAimRot, aimStep);
                         }
                         
                         baseWorldRot = targetAttachTf.rotation * currentMountedAimLocalRot;
