@@ -71,12 +71,15 @@ namespace CalviLor
         /// </summary>
         private void ApplyGridScrollDelta(float deltaPixels)
         {
-            if (cachedLeftCatalogSr == null || !cachedLeftCatalogSr.gameObject.activeInHierarchy)
+            if ((cachedLeftCatalogSr == null || !cachedLeftCatalogSr.gameObject.activeInHierarchy) && Time.unscaledTime < nextCatalogSrSearchTime)
+            {
+                cachedLeftCatalogSr = null;
+            }
+            else if (cachedLeftCatalogSr == null || !cachedLeftCatalogSr.gameObject.activeInHierarchy)
             {
                 // A full scene search runs only when the cached ScrollRect is gone or inactive,
                 // and at most every 0.5 s of unscaled time, so it still runs while the game is
                 // paused.
-                if (Time.unscaledTime < nextCatalogSrSearchTime) return;
                 nextCatalogSrSearchTime = Time.unscaledTime + 0.5f;
 
                 cachedLeftCatalogSr = null;
