@@ -551,7 +551,7 @@ namespace CalviLor
                             // and leaves out the ▲▼, 📄 and X buttons. A press on those buttons
                             // therefore never starts a drag.
                             Rect rowRect = new Rect(dragHandleRect.x, dragHandleRect.y, labelRect.xMax - dragHandleRect.x, dragHandleRect.height);
-                            riderRowRects[i] = rowRect;
+                            if (Event.current.type != EventType.Layout) riderRowRects[i] = rowRect;
 
                             if (rowRect.Contains(Event.current.mousePosition))
                             {

@@ -11,6 +11,7 @@ namespace UnityEngine
         KeyDown = 4,
         ScrollWheel = 6,
         Repaint = 7,
+        Layout = 8,
         Used = 12
     }
 
