@@ -467,9 +467,9 @@ namespace CalviLor
             GUILayout.Label(label, GUILayout.Width(15));
 
             float currentVal = (mode == 0) ? 1f : 0f;
-            // When valStr does not parse, currentVal is 0 in every mode, because
-            // TryParseFlexibleFloat resets it before parsing.
-            TryParseFlexibleFloat(valStr, out currentVal);
+            // TryParseFlexibleFloat sets its out value to 0 on failure, so the mode default has to
+            // be reassigned here. Mode 0 falls back to 1 and the other modes fall back to 0.
+            if (!TryParseFlexibleFloat(valStr, out currentVal)) currentVal = (mode == 0) ? 1f : 0f;
 
             string format = (mode == 2) ? "F0" : "F3";
 
