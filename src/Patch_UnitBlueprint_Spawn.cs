@@ -4,8 +4,8 @@
  * record and pushes this spawn's record, prop-bone tracker, guid and name onto shared stacks in
  * SQOLUnitModeManager, so nested spawns can tell they are inside another spawn. It also moves or
  * stores the unit's offset and sorts the record's rider slots into mounted, welded and free-walk
- * groups, and temporarily swaps the blueprint's rider fields. The postfix pops those stacks and
- * restores the fields before doing anything else. It then configures the spawned root, spawns and
+ * groups, and temporarily swaps the blueprint's rider fields. The postfix restores the fields
+ * before doing anything else, and pops those stacks only when it finishes. It also configures the spawned root, spawns and
  * wires the welded and free-walk companions, collects every related object into the returned array
  * and cleanup lists, and starts prop animation groups. SpawnBackupState carries data from prefix
  * to postfix, and each push in the prefix must be matched by one pop in the postfix.
@@ -282,9 +282,9 @@ namespace CalviLor
         }
 
         /// <summary>
-        /// Runs after the patched Spawn. The shared stacks are unwound and the blueprint fields
-        /// restored before the early return on an empty result, so they are released even when
-        /// nothing spawned.
+        /// Runs after the patched Spawn. The blueprint fields are restored before the early return
+        /// on an empty result, and the shared stacks are unwound in the finally block, so both are
+        /// released even when nothing spawned.
         /// </summary>
         private static void Postfix(
             UnitBlueprint __instance,
@@ -307,23 +307,6 @@ namespace CalviLor
 
             try
             {
-                // Pop stacks
-                if (SQOLUnitModeManager.spawningRecordStack.Count > 0)
-                {
-                    // These pops happen before the companion Spawn calls below, so those calls see
-                    // neither this unit's record nor its guid or name on the stacks, and their
-                    // stack depth is the parent's depth.
-                    SQOLUnitModeManager.spawningRecordStack.Pop();
-                }
-                if (SQOLUnitModeManager.spawningPropBonesStack.Count > 0)
-                {
-                    SQOLUnitModeManager.spawningPropBonesStack.Pop();
-                }
-                if (__state != null && __state.pushedIdentity)
-                {
-                    if (SQOLUnitModeManager.spawningGuidStack.Count > 0) SQOLUnitModeManager.spawningGuidStack.RemoveAt(SQOLUnitModeManager.spawningGuidStack.Count - 1);
-                    if (SQOLUnitModeManager.spawningNameStack.Count > 0) SQOLUnitModeManager.spawningNameStack.RemoveAt(SQOLUnitModeManager.spawningNameStack.Count - 1);
-                }
                 // Restore the original Riders array on the blueprint instance.
                 if (__state != null && __state.hadRidersOverride && __instance != null)
                 {
@@ -973,9 +956,9 @@ namespace CalviLor
                 // Editor test groups take precedence; otherwise the saved record for this blueprint is used.
                 List<PropAnimGroup> resolvedGroups = null;
                 // Editor test groups are used only for the outermost spawn. This call's entry is
-                // already popped, so an empty stack means no patched Spawn is still running above
-                // it.
-                if (Landfall.TABS.UnitEditor.UnitEditorManager.isTestingUnit && SQOLUnitModeManager.spawningRecordStack.Count == 0
+                // still on the stack, so a depth of one means no patched Spawn is still running
+                // above it.
+                if (Landfall.TABS.UnitEditor.UnitEditorManager.isTestingUnit && SQOLUnitModeManager.spawningRecordStack.Count == 1
                     && Main.Instance != null && Main.Instance.editorAnimGroups != null
                     && Main.Instance.editorAnimGroups.Count > 0)
                 {
@@ -1011,6 +994,24 @@ namespace CalviLor
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                // Pop stacks after the companion Spawn calls, so those calls still see this
+                // unit's record, guid and name on the stacks.
+                if (SQOLUnitModeManager.spawningRecordStack.Count > 0)
+                {
+                    SQOLUnitModeManager.spawningRecordStack.Pop();
+                }
+                if (SQOLUnitModeManager.spawningPropBonesStack.Count > 0)
+                {
+                    SQOLUnitModeManager.spawningPropBonesStack.Pop();
+                }
+                if (__state != null && __state.pushedIdentity)
+                {
+                    if (SQOLUnitModeManager.spawningGuidStack.Count > 0) SQOLUnitModeManager.spawningGuidStack.RemoveAt(SQOLUnitModeManager.spawningGuidStack.Count - 1);
+                    if (SQOLUnitModeManager.spawningNameStack.Count > 0) SQOLUnitModeManager.spawningNameStack.RemoveAt(SQOLUnitModeManager.spawningNameStack.Count - 1);
+                }
             }
         }
     }
