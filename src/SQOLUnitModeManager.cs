@@ -366,9 +366,10 @@ namespace CalviLor
                     }
                 }
 
-                // This sweep runs whether or not a test is in progress; preview anchors and the
+                // This sweep runs only outside a test; preview anchors and the
                 // ghost root are skipped for the same reason as in the cleanup, and whatever roots
                 // it adds are destroyed by the cleanup's first pass.
+                if (!UnitEditorManager.isTestingUnit)
                 foreach (Unit loose in GameObject.FindObjectsOfType<Unit>())
                 {
                     if (loose == null || loose.gameObject == null) continue;
@@ -1582,6 +1583,7 @@ namespace CalviLor
                 Vector3 savedRot = activeUnitRot;
                 bool savedHover = activeHoverInPlace;
                 bool savedKeepPose = activeKeepPoseOnDeath;
+                float savedTurnSpeed = activeTurnSpeedMult;
                 List<PartLockConfig> savedLocks = activePartLocks;
                 WeaponSlotConfig savedRight = activeRightWeapon;
                 WeaponSlotConfig savedLeft = activeLeftWeapon;
@@ -1593,6 +1595,7 @@ namespace CalviLor
                     activeUnitRot = new Vector3(preset.unitRotX, preset.unitRotY, preset.unitRotZ);
                     activeHoverInPlace = preset.hoverInPlace;
                     activeKeepPoseOnDeath = preset.keepPoseOnDeath;
+                    activeTurnSpeedMult = preset.turnSpeedMult;
                     // The preset's lock list is used directly rather than copied; SaveUnitRecord
                     // only copies its locked entries into the record.
                     activePartLocks = preset.partLocks ?? new List<PartLockConfig>();
@@ -1610,6 +1613,7 @@ namespace CalviLor
                     activeUnitRot = savedRot;
                     activeHoverInPlace = savedHover;
                     activeKeepPoseOnDeath = savedKeepPose;
+                    activeTurnSpeedMult = savedTurnSpeed;
                     activePartLocks = savedLocks;
                     activeRightWeapon = savedRight;
                     activeLeftWeapon = savedLeft;
