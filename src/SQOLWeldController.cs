@@ -189,9 +189,10 @@ namespace CalviLor
                 weldJoint.autoConfigureConnectedAnchor = false;
 
                 // Anchor at the bone offset on the host
-                weldJoint.anchor = Vector3.zero;
-                // The weapon rigidbody's origin (anchor zero) is pinned to the bone-offset point,
-                // which is converted from world space into the host rigidbody's local space.
+                weldJoint.anchor = weaponRb.transform.InverseTransformPoint(weldedUnit.transform.position);
+                // The weapon root's snapped position, held in the weapon rigidbody's local space, is
+                // pinned to the bone-offset point, which is converted from world space into the host
+                // rigidbody's local space.
                 weldJoint.connectedAnchor = hostRb.transform.InverseTransformPoint(
                     hostAttachTf.TransformPoint(localPosOffset));
 
