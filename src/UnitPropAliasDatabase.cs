@@ -32,6 +32,9 @@ namespace CalviLor
     {
         public static UnitPropAliasDatabase db = new UnitPropAliasDatabase();
 
+        // Set when the save file could not be read nor kept aside, so it is not overwritten.
+        private static bool loadFailed;
+
         private static string GetFilePath()
         {
             string dir = Path.Combine(Paths.PluginPath, "ZalnelorQoLSaves");
@@ -41,6 +44,7 @@ namespace CalviLor
 
         public static void Save()
         {
+            if (loadFailed) return;
             try
             {
                 string json = JsonUtility.ToJson(db, true);
@@ -61,9 +65,20 @@ namespace CalviLor
                     string json = File.ReadAllText(path);
                     JsonUtility.FromJsonOverwrite(json, db);
                 }
+                loadFailed = false;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Debug.LogError("Could not load unit prop aliases: " + e);
+                try
+                {
+                    string path = GetFilePath();
+                    if (File.Exists(path)) File.Copy(path, path + ".bak", true);
+                }
+                catch (Exception)
+                {
+                    loadFailed = true;
+                }
             }
         }
 
