@@ -100,7 +100,9 @@ namespace CalviLor
 
                 // FindObjectsOfType returns only active objects, so inactive units are not
                 // tracked. The whole root is tracked so its other children are destroyed with it.
+                // This sweep runs only outside a test, like the cleanup's own.
                 Unit[] sceneUnits = UnityEngine.Object.FindObjectsOfType<Unit>();
+                if (!UnitEditorManager.isTestingUnit)
                 for (int i = 0; i < sceneUnits.Length; i++)
                 {
                     Unit u = sceneUnits[i];
