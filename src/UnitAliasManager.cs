@@ -49,6 +49,9 @@ namespace CalviLor
     {
         public static UnitPropAliasDatabase db = new UnitPropAliasDatabase();
 
+        // Set when the save file could not be read nor kept aside, so it is not overwritten.
+        private static bool loadFailed;
+
         private static string GetFilePath()
         {
             string folder = Path.Combine(BepInEx.Paths.PluginPath, "ZalnelorQoLSaves");
@@ -58,6 +61,7 @@ namespace CalviLor
 
         public static void Save()
         {
+            if (loadFailed) return;
             try
             {
                 string path = GetFilePath();
@@ -78,8 +82,21 @@ namespace CalviLor
                     string json = File.ReadAllText(path);
                     JsonUtility.FromJsonOverwrite(json, db);
                 }
+                loadFailed = false;
             }
-            catch (Exception) { }
+            catch (Exception e)
+            {
+                Debug.LogError("Could not load unit prop aliases: " + e);
+                try
+                {
+                    string path = GetFilePath();
+                    if (File.Exists(path)) File.Copy(path, path + ".bak", true);
+                }
+                catch (Exception)
+                {
+                    loadFailed = true;
+                }
+            }
         }
 
         // 保存或更新某机甲的装备命名映射内存数据，并自动 Commit 到本地 JSON

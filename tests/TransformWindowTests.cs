@@ -257,9 +257,11 @@ namespace CalviLor.Tests
         [Fact]
         public void ANicknameTypedForTheSelectedPropIsListedFoundAndKeptWithTheSavedUnit()
         {
+            string pluginPath, names;
             using (Session s = OpenPropList())
             {
-                string names = Path.Combine(s.PluginPath, "ZalnelorQoLSaves", "unit_prop_names.json");
+                pluginPath = s.PluginPath;
+                names = Path.Combine(pluginPath, "ZalnelorQoLSaves", "unit_prop_names.json");
                 s.Run("click QoL Hub | Transform");
                 s.Run("click X-Ray Prop List | 2. Chest Plate");
                 s.Run("type Transform Tools | PropAliasField | Iron Chest");
@@ -286,6 +288,18 @@ namespace CalviLor.Tests
                 s.Run("save");
                 Assert.DoesNotContain("NickKnight", File.ReadAllText(names));
             }
+
+            // A names file that does not parse is kept aside before the next save writes over it.
+            File.WriteAllText(names, "{ broken");
+            using (Session s = OpenPropList(pluginPath))
+            {
+                s.Run("click QoL Hub | Transform");
+                s.Run("click X-Ray Prop List | 2. Chest Plate");
+                s.Run("type Transform Tools | PropAliasField | Iron Chest");
+                s.Run("save NickKnight");
+            }
+            Assert.Equal("{ broken", File.ReadAllText(names + ".bak"));
+            Assert.Contains("\"alias\": \"Iron Chest\"", File.ReadAllText(names));
         }
     }
 }
