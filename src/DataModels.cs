@@ -70,7 +70,7 @@ namespace CalviLor
         public string attachBone = "";
         public int equipMode = 0;
 
-        // ── Phase 3: Animation Inspector ─────────────────────
+        // ── Animation Inspector ─────────────────────
         public bool hasAnim = false;
         /// <summary>
         /// Null by default while hasAnim is false, and nothing in this class keeps the two in step,

@@ -303,7 +303,7 @@ namespace CalviLor
                         }
                     }
                 }
-                // Phase 3 safety sweep is deliberately restricted to non-test editor state. During the actual
+                // The third pass, a safety sweep, is deliberately restricted to non-test editor state. During the actual
                 // test preview, finding every loaded Unit can catch long-lived dataset/photo-cell objects after
                 // someone spawns a new infantry. Never destroy those loaded unit roots during the test.
                 if (!UnitEditorManager.isTestingUnit)
