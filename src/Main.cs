@@ -43,12 +43,12 @@ namespace CalviLor
                     // The prefix is optional: the patch goes ahead with only the postfix if
                     // OnUnitLoadedPrefix is not found. Without the postfix nothing is patched.
                     var unitLoadedPrefix = typeof(Main).GetMethod("OnUnitLoadedPrefix", BindingFlags.NonPublic | BindingFlags.Static);
-                    var unitLoadedMethod = typeof(Main).GetMethod("OnUnitLoadedPostfix", BindingFlags.NonPublic | BindingFlags.Static);
-                    if (loadUnitMethod != null && unitLoadedMethod != null)
+                    var unitLoadedPostfix = typeof(Main).GetMethod("OnUnitLoadedPostfix", BindingFlags.NonPublic | BindingFlags.Static);
+                    if (loadUnitMethod != null && unitLoadedPostfix != null)
                     {
                         harmony.Patch(loadUnitMethod, 
                             unitLoadedPrefix != null ? new HarmonyMethod(unitLoadedPrefix) : null, 
-                            new HarmonyMethod(unitLoadedMethod));
+                            new HarmonyMethod(unitLoadedPostfix));
                     }
                 }
                 catch (Exception) { }
@@ -222,13 +222,13 @@ namespace CalviLor
                         // could be matched only by name.
                         if (!IsInvalidOrDefaultGuid(guid))
                         {
-                            UnitBlueprint trueOverlay = SQOLUnitModeManager.ResolveUnitBlueprint(guid, name);
+                            UnitBlueprint latestBp = SQOLUnitModeManager.ResolveUnitBlueprint(guid, name);
                             // The field is written only when a different blueprint resolves. Every
                             // placed unit from the layout then uses the latest saved version of
                             // that unit, not the copy stored in the layout.
-                            if (trueOverlay != null && trueOverlay != bp)
+                            if (latestBp != null && latestBp != bp)
                             {
-                                ubField.SetValue(uData, trueOverlay);
+                                ubField.SetValue(uData, latestBp);
                             }
                         }
                     }
@@ -312,10 +312,10 @@ namespace CalviLor
                     if (SQOLUnitModeManager.activeRiders.Count > 0)
                     {
                         RiderSlotConfig r0 = SQOLUnitModeManager.activeRiders[0];
-                        UnitBlueprint riderCart = SQOLUnitModeManager.ResolveUnitBlueprint(r0.riderGuid, r0.riderName);
-                        if (riderCart != null && riderCart.Entity != null && riderCart.Entity.GUID != default(DatabaseID))
+                        UnitBlueprint riderBp = SQOLUnitModeManager.ResolveUnitBlueprint(r0.riderGuid, r0.riderName);
+                        if (riderBp != null && riderBp.Entity != null && riderBp.Entity.GUID != default(DatabaseID))
                         {
-                            bp.SetCustomRider(riderCart.Entity.GUID);
+                            bp.SetCustomRider(riderBp.Entity.GUID);
                         }
                     }
 
@@ -338,12 +338,12 @@ namespace CalviLor
         public static bool IsInvalidOrDefaultGuid(string g)
         {
             if (string.IsNullOrWhiteSpace(g)) return true;
-            string lower = g.Trim();
-            if (lower == "0" || lower == "-1" || lower == "0_0" || lower == "-1_0" || lower == "0,0" || lower == "(0, 0)" || lower == "[0, 0]") return true;
-            if (lower == "00000000-0000-0000-0000-000000000000") return true;
+            string trimmed = g.Trim();
+            if (trimmed == "0" || trimmed == "-1" || trimmed == "0_0" || trimmed == "-1_0" || trimmed == "0,0" || trimmed == "(0, 0)" || trimmed == "[0, 0]") return true;
+            if (trimmed == "00000000-0000-0000-0000-000000000000") return true;
             // Any ID ending in "_0" counts as default, for example "12345_0". The string is
             // trimmed but its case is not changed, so the comparisons above are case-sensitive.
-            if (lower.EndsWith("_0")) return true;
+            if (trimmed.EndsWith("_0")) return true;
             return false;
         }
 

@@ -149,8 +149,8 @@ namespace CalviLor
                         // For the Vanilla filter, an empty mods field counts as vanilla. So does
                         // any mods text containing "vanilla" anywhere, so "Vanilla + HiddenUnits"
                         // passes.
-                        bool isV = string.IsNullOrWhiteSpace(item.mods) || item.mods.IndexOf("vanilla", StringComparison.OrdinalIgnoreCase) >= 0;
-                        if (!isV) continue;
+                        bool isVanilla = string.IsNullOrWhiteSpace(item.mods) || item.mods.IndexOf("vanilla", StringComparison.OrdinalIgnoreCase) >= 0;
+                        if (!isVanilla) continue;
                     }
                     else if (workshopTagFilter != "ALL")
                     {
@@ -165,14 +165,14 @@ namespace CalviLor
                             // together. Null fields concatenate as empty text. One set can land in
                             // several categories: "F-16 Squad" passes both Aircraft (through "f-")
                             // and Infantry (through "squad").
-                            string sTxt = (item.name + " " + item.desc + " " + item.mods).ToLowerInvariant();
-                            string fTg = workshopTagFilter.ToLowerInvariant();
+                            string keywordText = (item.name + " " + item.desc + " " + item.mods).ToLowerInvariant();
+                            string filterTag = workshopTagFilter.ToLowerInvariant();
                             // Only these four filter values are checked, so any other unit tag
                             // value would let every item through.
-                            if (fTg == "aircraft" && !sTxt.Contains("aircraft") && !sTxt.Contains("plane") && !sTxt.Contains("jet") && !sTxt.Contains("heli") && !sTxt.Contains("su-") && !sTxt.Contains("f-")) continue;
-                            if (fTg == "tank" && !sTxt.Contains("tank") && !sTxt.Contains("cannon") && !sTxt.Contains("flak") && !sTxt.Contains("vehicle")) continue;
-                            if (fTg == "infantry" && !sTxt.Contains("infantry") && !sTxt.Contains("squad") && !sTxt.Contains("soldier") && !sTxt.Contains("troop")) continue;
-                            if (fTg == "boss" && !sTxt.Contains("boss") && !sTxt.Contains("mammoth") && !sTxt.Contains("giant")) continue;
+                            if (filterTag == "aircraft" && !keywordText.Contains("aircraft") && !keywordText.Contains("plane") && !keywordText.Contains("jet") && !keywordText.Contains("heli") && !keywordText.Contains("su-") && !keywordText.Contains("f-")) continue;
+                            if (filterTag == "tank" && !keywordText.Contains("tank") && !keywordText.Contains("cannon") && !keywordText.Contains("flak") && !keywordText.Contains("vehicle")) continue;
+                            if (filterTag == "infantry" && !keywordText.Contains("infantry") && !keywordText.Contains("squad") && !keywordText.Contains("soldier") && !keywordText.Contains("troop")) continue;
+                            if (filterTag == "boss" && !keywordText.Contains("boss") && !keywordText.Contains("mammoth") && !keywordText.Contains("giant")) continue;
                         }
                     }
 
@@ -247,16 +247,16 @@ namespace CalviLor
                             {
                                 // Substring starts at 1 and has length closeIdx-1, which drops
                                 // both brackets.
-                                string bPart = trimDesc.Substring(1, closeIdx - 1);
-                                string resPart = trimDesc.Substring(closeIdx + 1).Trim();
+                                string bracketText = trimDesc.Substring(1, closeIdx - 1);
+                                string restText = trimDesc.Substring(closeIdx + 1).Trim();
 
-                                GUIStyle nameSty = new GUIStyle(GUI.skin.label) { fontSize = 11, fontStyle = FontStyle.Bold };
-                                nameSty.normal.textColor = new Color(0.55f, 1f, 0.72f);
-                                GUILayout.Label("🧬 " + bPart, nameSty);
+                                GUIStyle headerStyle = new GUIStyle(GUI.skin.label) { fontSize = 11, fontStyle = FontStyle.Bold };
+                                headerStyle.normal.textColor = new Color(0.55f, 1f, 0.72f);
+                                GUILayout.Label("🧬 " + bracketText, headerStyle);
 
-                                if (!string.IsNullOrEmpty(resPart))
+                                if (!string.IsNullOrEmpty(restText))
                                 {
-                                    GUILayout.Label(resPart, wsDescStyle);
+                                    GUILayout.Label(restText, wsDescStyle);
                                 }
                             }
                             else
@@ -435,7 +435,7 @@ namespace CalviLor
                             var preset = SQOLUnitModeManager.savedPresets[i];
                             if (preset == null) continue;
 
-                            int resCount = preset.riders != null ? preset.riders.Count : 0;
+                            int ridersCount = preset.riders != null ? preset.riders.Count : 0;
                             int locksCount = preset.partLocks != null ? preset.partLocks.Count : 0;
                             // Unit uploads are limited only by the busy flag. There is no prop cap
                             // for units.
@@ -458,7 +458,7 @@ namespace CalviLor
                             preset.presetName = GUILayout.TextField(preset.presetName, GUILayout.Height(22));
                             wsCountStyle.normal.textColor = new Color(0.55f, 1f, 0.75f);
                             string unitTag = !string.IsNullOrEmpty(preset.mainUnitBlueprintB64) ? $"Full Unit ({preset.mainPropCount}P)" : "Setup Only";
-                            GUILayout.Label($"🧬 {unitTag} | Base: {(string.IsNullOrEmpty(preset.unitBaseName) ? "Any" : preset.unitBaseName)} | Riders: {resCount} | Locks: {locksCount}", wsCountStyle);
+                            GUILayout.Label($"🧬 {unitTag} | Base: {(string.IsNullOrEmpty(preset.unitBaseName) ? "Any" : preset.unitBaseName)} | Riders: {ridersCount} | Locks: {locksCount}", wsCountStyle);
                             GUILayout.EndVertical();
                             GUI.backgroundColor = canUp ? new Color(0.45f, 0.9f, 1f) : Color.gray;
                             if (GUILayout.Button("⬆ UPLOAD\nUNIT", GUILayout.Width(76), GUILayout.Height(48)))
@@ -667,7 +667,7 @@ namespace CalviLor
                 
                 if (savedCartridges.Count > 0)
                 {
-                    int exportP = 0;
+                    int exportIdx = 0;
                     // The share code is exported for the first saved outfit whose name contains
                     // the outfit-window search text, compared without case. With no search text or
                     // no match, it falls back to the first saved set. For example, search "desert"
@@ -675,9 +675,9 @@ namespace CalviLor
                     if (!string.IsNullOrEmpty(outfitSearchQuery.Trim()))
                     {
                         int matchFilterIdx = savedCartridges.FindIndex(c => c != null && !string.IsNullOrEmpty(c.cartridgeName) && c.cartridgeName.IndexOf(outfitSearchQuery.Trim(), StringComparison.OrdinalIgnoreCase) >= 0);
-                        if (matchFilterIdx >= 0) exportP = matchFilterIdx;
+                        if (matchFilterIdx >= 0) exportIdx = matchFilterIdx;
                     }
-                    var cartToExport = savedCartridges[exportP];
+                    var cartToExport = savedCartridges[exportIdx];
                     
                     GUILayout.BeginHorizontal();
                     GUI.backgroundColor = new Color(0.45f, 0.85f, 1f);
@@ -721,15 +721,15 @@ namespace CalviLor
                             var decodedUnit = SQOLUnitModeManager.DecodeUnitSetShareCode(incoming);
                             if (decodedUnit != null)
                             {
-                                string originBaseUn = decodedUnit.presetName;
-                                int suffixUn = 2;
+                                string baseName = decodedUnit.presetName;
+                                int suffix = 2;
                                 // The suffix is always built from the original name, so duplicates
                                 // count up as "Tank (2)", "Tank (3)" and never become "Tank (2)
                                 // (3)". Names are compared without case.
                                 while (SQOLUnitModeManager.savedPresets.Exists(x => x != null && string.Equals(x.presetName, decodedUnit.presetName, StringComparison.OrdinalIgnoreCase)))
                                 {
-                                    decodedUnit.presetName = $"{originBaseUn} ({suffixUn})";
-                                    suffixUn++;
+                                    decodedUnit.presetName = $"{baseName} ({suffix})";
+                                    suffix++;
                                 }
                                 // The preset is saved to storage before it is added to the
                                 // in-memory list, which matches the order used for outfit imports.

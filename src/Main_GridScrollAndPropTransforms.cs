@@ -426,24 +426,24 @@ namespace CalviLor
                         if (item == null) continue;
 
                         Transform itemTf = null;
-                        CharacterItem itemCast2 = item as CharacterItem;
-                        if (itemCast2 != null && itemCast2 != null)
+                        CharacterItem entryItemCast = item as CharacterItem;
+                        if (entryItemCast != null && entryItemCast != null)
                         {
-                            itemTf = itemCast2.transform;
+                            itemTf = entryItemCast.transform;
                         }
                         else
                         {
-                            var goCast2 = item as GameObject;
-                            if (goCast2 != null && goCast2 != null)
+                            var entryGoCast = item as GameObject;
+                            if (entryGoCast != null && entryGoCast != null)
                             {
-                                itemTf = goCast2.transform;
+                                itemTf = entryGoCast.transform;
                             }
                             else
                             {
-                                var tfCast2 = item as Transform;
-                                if (tfCast2 != null && tfCast2 != null)
+                                var entryTfCast = item as Transform;
+                                if (entryTfCast != null && entryTfCast != null)
                                 {
-                                    itemTf = tfCast2;
+                                    itemTf = entryTfCast;
                                 }
                             }
                         }

@@ -202,10 +202,10 @@ namespace CalviLor
             if (absValue < 1000f) return rot;
             int abs = (int)absValue;
             int rotPart = abs - 1000;
-            int rotK = rotPart / 1000;
+            int degrees = rotPart / 1000;
             int magnitude = rotPart % 1000;
 
-            rot = rotK;
+            rot = degrees;
             if (rot > 180f) rot -= 360f;
             // Only the position takes the sign of the encoded value. The rotation comes from the
             // magnitude alone.

@@ -520,9 +520,9 @@ namespace CalviLor
                 // ToArray lists the newest step first. Re-pushing from Length-2 down to 0 drops
                 // only the oldest step and keeps the order, so after the push below the stack
                 // holds at most MaxUndoSteps.
-                PropTransformSnapshot[] arr = singleUndoStack.ToArray();
+                PropTransformSnapshot[] steps = singleUndoStack.ToArray();
                 singleUndoStack.Clear();
-                for (int i = arr.Length - 2; i >= 0; i--) singleUndoStack.Push(arr[i]);
+                for (int i = steps.Length - 2; i >= 0; i--) singleUndoStack.Push(steps[i]);
             }
             singleUndoStack.Push(current);
         }
@@ -589,9 +589,9 @@ namespace CalviLor
             if (groupUndoStack.Count >= MaxUndoSteps)
             {
                 // This drops the oldest group step in the same way as the single-prop stack.
-                GroupUndoState[] arr = groupUndoStack.ToArray();
+                GroupUndoState[] steps = groupUndoStack.ToArray();
                 groupUndoStack.Clear();
-                for (int i = arr.Length - 2; i >= 0; i--) groupUndoStack.Push(arr[i]);
+                for (int i = steps.Length - 2; i >= 0; i--) groupUndoStack.Push(steps[i]);
             }
             groupUndoStack.Push(state);
         }

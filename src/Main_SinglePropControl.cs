@@ -95,27 +95,27 @@ namespace CalviLor
             {
                 var wrapper = obj as UnitEditorManager.EquipedClothingWrapper;
                 if (wrapper == null || wrapper.propData == null) continue;
-                // Only the pivot part of the encoded offset is negated; internalPos is re-encoded
+                // Only the position part of the encoded offset is negated; rot is re-encoded
                 // unchanged.
-                DecodePositionOffset(wrapper.propData.m_positionOffset, out Vector3 internalPos, out Vector3 pivot);
+                DecodePositionOffset(wrapper.propData.m_positionOffset, out Vector3 rot, out Vector3 pos);
 
                 Vector3 scale = wrapper.propData.m_scale;
                 if (mirrorTickScaleX) scale.x = -scale.x;
                 if (mirrorTickScaleY) scale.y = -scale.y;
                 if (mirrorTickScaleZ) scale.z = -scale.z;
 
-                Vector3 newPivot = pivot;
-                if (mirrorTickPosX) newPivot.x = -newPivot.x;
-                if (mirrorTickPosY) newPivot.y = -newPivot.y;
-                if (mirrorTickPosZ) newPivot.z = -newPivot.z;
+                Vector3 newPos = pos;
+                if (mirrorTickPosX) newPos.x = -newPos.x;
+                if (mirrorTickPosY) newPos.y = -newPos.y;
+                if (mirrorTickPosZ) newPos.z = -newPos.z;
 
                 // The prop data is always updated. The spawned object is only updated when one
                 // exists.
                 wrapper.propData.m_scale = scale;
-                wrapper.propData.m_positionOffset = EncodePositionOffset(internalPos, newPivot);
+                wrapper.propData.m_positionOffset = EncodePositionOffset(rot, newPos);
                 if (wrapper.spawnedProp != null)
                 {
-                    ApplyTransformToSpawnedProp(wrapper.spawnedProp, scale, newPivot, internalPos);
+                    ApplyTransformToSpawnedProp(wrapper.spawnedProp, scale, newPos, rot);
                 }
             }
             // Snapshots are rebaked and the sliders reset so that later slider edits start from
@@ -149,25 +149,25 @@ namespace CalviLor
             {
                 var wrapper = obj as UnitEditorManager.EquipedClothingWrapper;
                 if (wrapper == null || wrapper.prop == null || wrapper.propData == null) continue;
-                DecodePositionOffset(wrapper.propData.m_positionOffset, out Vector3 internalPos, out Vector3 pivot);
+                DecodePositionOffset(wrapper.propData.m_positionOffset, out Vector3 rot, out Vector3 pos);
 
                 Vector3 newScale = wrapper.propData.m_scale;
-                Vector3 newPivot = pivot;
-                Vector3 newInternalPos = internalPos;
+                Vector3 newPos = pos;
+                Vector3 newRot = rot;
                 EquipType newEquipType = wrapper.propData.m_equip;
 
                 // Only the left and right meat equip types are swapped; every other equip type
-                // stays as it is. The pivot X is flipped in either case.
+                // stays as it is. The position X is flipped in either case.
                 if (mirrorMEquip)
                 {
                     if (newEquipType == EquipType.MeatEquip_Left) newEquipType = EquipType.MeatEquip_Right;
                     else if (newEquipType == EquipType.MeatEquip_Right) newEquipType = EquipType.MeatEquip_Left;
-                    newPivot.x = -newPivot.x;
+                    newPos.x = -newPos.x;
                 }
 
                 PropItemData cloneData = new PropItemData();
                 cloneData.m_scale = newScale;
-                cloneData.m_positionOffset = EncodePositionOffset(newInternalPos, newPivot);
+                cloneData.m_positionOffset = EncodePositionOffset(newRot, newPos);
                 cloneData.m_equip = newEquipType;
 
                 Type dType = wrapper.propData.GetType();

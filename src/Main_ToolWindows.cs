@@ -138,12 +138,12 @@ namespace CalviLor
                         // A step adds to the value currently in the field, not to the slider
                         // value. For example, "1.250" with a step of "-0.1" becomes "1.150". If
                         // the field does not parse, the click does nothing.
-                        if (isValidNum && TryParseFlexibleFloat(valStr, out float currentPos))
+                        if (isValidNum && TryParseFlexibleFloat(valStr, out float fieldVal))
                         {
                             PushGroupUndoState();
                             activeGroupTypedFieldName = "";
-                            float newPos = currentPos + stepVal;
-                            valStr = newPos.ToString(format, CultureInfo.InvariantCulture);
+                            float steppedVal = fieldVal + stepVal;
+                            valStr = steppedVal.ToString(format, CultureInfo.InvariantCulture);
                             sliderChanged = true;
                         }
                     }
@@ -566,12 +566,12 @@ namespace CalviLor
 
                     if (GUILayout.Button(displayTxt, GUILayout.Width(44)))
                     {
-                        if (isValidNum && TryParseFlexibleFloat(valStr, out float currentPos))
+                        if (isValidNum && TryParseFlexibleFloat(valStr, out float fieldVal))
                         {
                             PushSingleUndoStep();
                             activeTypedFieldName = "";
-                            float newPos = currentPos + stepVal;
-                            valStr = newPos.ToString(format, CultureInfo.InvariantCulture);
+                            float steppedVal = fieldVal + stepVal;
+                            valStr = steppedVal.ToString(format, CultureInfo.InvariantCulture);
                             sliderChanged = true;
                         }
                     }

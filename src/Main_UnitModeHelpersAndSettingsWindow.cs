@@ -35,13 +35,13 @@ namespace CalviLor
             {
                 try
                 {
-                    string capturedG = "";
-                    string capturedN = "";
+                    string capturedGuid = "";
+                    string capturedName = "";
                     FieldInfo loadedUnitField = typeof(UnitEditorManager).GetField("loadedUnit", BindingFlags.NonPublic | BindingFlags.Instance);
                     UnitBlueprint loadedUnit = loadedUnitField?.GetValue(manager) as UnitBlueprint;
                     if (loadedUnit != null)
                     {
-                        ExtractUnitBlueprintIdentity(loadedUnit, out capturedG, out capturedN);
+                        ExtractUnitBlueprintIdentity(loadedUnit, out capturedGuid, out capturedName);
                         // Clear the piggybacked rider data
                         loadedUnit.SetNoCustomRider();
                     }
@@ -53,21 +53,21 @@ namespace CalviLor
                         // still shows the "unit name" placeholder.
                         if (!string.IsNullOrWhiteSpace(displayedName) && !string.Equals(displayedName.Trim(), "unit name", System.StringComparison.OrdinalIgnoreCase))
                         {
-                            capturedN = displayedName.Trim();
+                            capturedName = displayedName.Trim();
                         }
                     }
 
-                    if (!string.IsNullOrEmpty(capturedG) || !string.IsNullOrEmpty(capturedN))
+                    if (!string.IsNullOrEmpty(capturedGuid) || !string.IsNullOrEmpty(capturedName))
                     {
                         // Invalid or default guids become empty so they match no record, and an
                         // empty name likewise matches nothing.
-                        string cleanG = !IsInvalidOrDefaultGuid(capturedG) ? capturedG.Trim() : "";
-                        string cleanN = !string.IsNullOrWhiteSpace(capturedN) ? System.Text.RegularExpressions.Regex.Replace(capturedN.Trim(), @"\s+", " ") : "";
+                        string cleanGuid = !IsInvalidOrDefaultGuid(capturedGuid) ? capturedGuid.Trim() : "";
+                        string cleanName = !string.IsNullOrWhiteSpace(capturedName) ? System.Text.RegularExpressions.Regex.Replace(capturedName.Trim(), @"\s+", " ") : "";
                         // A record is removed if either its guid or its name matches, so records
                         // under other guids that share the name are removed too. Names are
                         // compared case-insensitively after trimming and collapsing whitespace
                         // runs, so "Big  Knight " matches "big knight".
-                        SQOLUnitModeManager.db.units.RemoveAll(u => u != null && ((!string.IsNullOrEmpty(cleanG) && u.unitGuid == cleanG) || (!string.IsNullOrEmpty(cleanN) && string.Equals(System.Text.RegularExpressions.Regex.Replace((u.unitName ?? "").Trim(), @"\s+", " "), cleanN, StringComparison.OrdinalIgnoreCase))));
+                        SQOLUnitModeManager.db.units.RemoveAll(u => u != null && ((!string.IsNullOrEmpty(cleanGuid) && u.unitGuid == cleanGuid) || (!string.IsNullOrEmpty(cleanName) && string.Equals(System.Text.RegularExpressions.Regex.Replace((u.unitName ?? "").Trim(), @"\s+", " "), cleanName, StringComparison.OrdinalIgnoreCase))));
                         SQOLUnitModeManager.Save();
                     }
 

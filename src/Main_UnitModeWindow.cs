@@ -152,11 +152,10 @@ namespace CalviLor
                                 mgr.SwitchUnitBase(i);
                             }
 
-                            Rect btnRect = GUILayoutUtility.GetLastRect();
                             // The hover preview is offered only for inactive bases that have a
                             // blueprint. The "base_" and "base_extra_" guid prefixes keep native
                             // index i and extra index e from producing the same key.
-                            if (btnRect.Contains(mousePos) && bp != null && !isActive)
+                            if (GUILayoutUtility.GetLastRect().Contains(mousePos) && bp != null && !isActive)
                             {
                                 selectedPickerEntryThisFrame = new CachedUnitPickerEntry {
                                     guid = "base_" + i.ToString(), name = fallbackName, blueprint = bp
@@ -459,15 +458,14 @@ namespace CalviLor
 
                         // Values at or below 0.05 count as zero and add no suffix to the row
                         // label.
-                        string attachInfo = r.dropDelay > 0.05f ? $"@{r.dropDelay:F1}s" : "";
+                        string dropDelayInfo = r.dropDelay > 0.05f ? $"@{r.dropDelay:F1}s" : "";
                         string falloffInfo = r.parachuteSpeed > 0.05f ? $"/🪂{r.parachuteSpeed:F1}" : "";
 
                         // Free-walk rows show Drop, Hover (Y above 0.15) or Walk. Locked rows show
                         // the bone, with an empty name shown as Torso.
-                        string modeStr = r.freeWalkMode ? (r.dropOnBattleStart ? "Walk:Drop" + attachInfo + falloffInfo : (r.posY > 0.15f ? "Walk:Hover" : "Walk")) : "Lock:" + (string.IsNullOrEmpty(r.attachBone) ? "Torso" : r.attachBone) + attachInfo + falloffInfo;
+                        string modeStr = r.freeWalkMode ? (r.dropOnBattleStart ? "Walk:Drop" + dropDelayInfo + falloffInfo : (r.posY > 0.15f ? "Walk:Hover" : "Walk")) : "Lock:" + (string.IsNullOrEmpty(r.attachBone) ? "Torso" : r.attachBone) + dropDelayInfo + falloffInfo;
                         string dieStr = r.killWithMain ? "Die" : "Fight";
-                        bool btnClicked = GUILayout.Button($"{i + 1}. {r.riderName} [{modeStr} | {dieStr}]", GUILayout.Height(23));
-                        if (btnClicked)
+                        if (GUILayout.Button($"{i + 1}. {r.riderName} [{modeStr} | {dieStr}]", GUILayout.Height(23)))
                         {
                             // A release that ends a real drag also reaches the name button.
                             // Ignoring it here keeps a drag from changing the selection.
@@ -559,8 +557,8 @@ namespace CalviLor
                                 // test against the window rect in screen space. A row counts as
                                 // hovered only while the real cursor is over the window, not just
                                 // inside the row's clipped content rect.
-                                Vector2 m = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
-                                if (unitModeRect.Contains(m))
+                                Vector2 screenMouse = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
+                                if (unitModeRect.Contains(screenMouse))
                                 {
                                     hoveredRiderRowIndex = i;
                                 }
@@ -584,8 +582,8 @@ namespace CalviLor
                         // Without the rider picker open, the hovered row drives the 3D highlight.
                         // When the cursor is outside the window, -1 is passed so the highlight
                         // clears.
-                        Vector2 m = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
-                        if (!unitModeRect.Contains(m)) hoveredRiderRowIndex = -1;
+                        Vector2 screenMouse = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
+                        if (!unitModeRect.Contains(screenMouse)) hoveredRiderRowIndex = -1;
                         SQOLUnitModeManager.HighlightEquippedRiderPreview(hoveredRiderRowIndex, SQOLUnitModeManager.enableRiderXRay);
                     }
 
@@ -723,10 +721,10 @@ namespace CalviLor
                         GUILayout.Label("Stance:", GUILayout.Width(50));
                         // mountType is clamped to 0..2 only for display. The stored value changes
                         // only when the toolbar returns a different index.
-                        int m = GUILayout.Toolbar(Mathf.Clamp(cur.mountType, 0, 2), mountTypeLabels);
+                        int newMountType = GUILayout.Toolbar(Mathf.Clamp(cur.mountType, 0, 2), mountTypeLabels);
                         // Any change to stance, leg lock, death link, drop or fall speed clears
                         // preserveNativeMountSettings.
-                        if (m != cur.mountType) { PushRiderUndo(cur); cur.mountType = m; cur.preserveNativeMountSettings = false; rMod = true; }
+                        if (newMountType != cur.mountType) { PushRiderUndo(cur); cur.mountType = newMountType; cur.preserveNativeMountSettings = false; rMod = true; }
                         GUILayout.EndHorizontal();
                     }
 
@@ -758,7 +756,7 @@ namespace CalviLor
                     string dropLabel = cur.freeWalkMode ? "⏱ Drop Delay:" : "⏱ Dismount:";
                     GUILayout.Label(dropLabel, GUILayout.Width(82));
                     GUI.SetNextControlName("RiderDropDelayField");
-                    string dTxt = GUILayout.TextField(riderDropDelayStr, GUILayout.Width(44));
+                    string dropDelayText = GUILayout.TextField(riderDropDelayStr, GUILayout.Width(44));
                     float newDropDelay = GUILayout.HorizontalSlider(cur.dropDelay, 0f, 30f, GUILayout.Width(96));
                     // The slider value is rounded to 0.1 s, so 3.47 becomes 3.5. The text field
                     // and +1s can go up to 999 s, past the slider's 30 s.
@@ -780,17 +778,17 @@ namespace CalviLor
                         cur.preserveNativeMountSettings = false;
                         rMod = true;
                     }
-                    else if (dTxt != riderDropDelayStr)
+                    else if (dropDelayText != riderDropDelayStr)
                     {
                         // Raw text is kept even when it does not parse, so partial input stays in
                         // the field. Only a valid number changes the rider, and it is clamped to
                         // 0..999.
-                        riderDropDelayStr = dTxt;
-                        if (TryParseFlexibleFloat(dTxt, out float pe))
+                        riderDropDelayStr = dropDelayText;
+                        if (TryParseFlexibleFloat(dropDelayText, out float parsedDelay))
                         {
-                            pe = Mathf.Clamp(pe, 0f, 999f);
+                            parsedDelay = Mathf.Clamp(parsedDelay, 0f, 999f);
                             PushRiderUndo(cur);
-                            cur.dropDelay = pe;
+                            cur.dropDelay = parsedDelay;
                             if (cur.freeWalkMode && cur.dropDelay > 0.05f) cur.dropOnBattleStart = true;
                             cur.preserveNativeMountSettings = false;
                             rMod = true;
@@ -805,7 +803,7 @@ namespace CalviLor
                         GUILayout.BeginHorizontal();
                         GUILayout.Label("🪂 Fall Speed:", GUILayout.Width(82));
                         GUI.SetNextControlName("RiderFallSpeedField");
-                        string pTxt = GUILayout.TextField(riderParachuteSpeedStr, GUILayout.Width(44));
+                        string fallSpeedText = GUILayout.TextField(riderParachuteSpeedStr, GUILayout.Width(44));
                         // The slider covers 0..20 m/s rounded to 0.1, while typed values are
                         // clamped to 0..100.
                         float newPSpd = GUILayout.HorizontalSlider(cur.parachuteSpeed, 0f, 20f, GUILayout.Width(96));
@@ -825,14 +823,14 @@ namespace CalviLor
                             cur.preserveNativeMountSettings = false;
                             rMod = true;
                         }
-                        else if (pTxt != riderParachuteSpeedStr)
+                        else if (fallSpeedText != riderParachuteSpeedStr)
                         {
-                            riderParachuteSpeedStr = pTxt;
-                            if (TryParseFlexibleFloat(pTxt, out float pse))
+                            riderParachuteSpeedStr = fallSpeedText;
+                            if (TryParseFlexibleFloat(fallSpeedText, out float parsedSpeed))
                             {
-                                pse = Mathf.Clamp(pse, 0f, 100f);
+                                parsedSpeed = Mathf.Clamp(parsedSpeed, 0f, 100f);
                                 PushRiderUndo(cur);
-                                cur.parachuteSpeed = pse;
+                                cur.parachuteSpeed = parsedSpeed;
                                 cur.preserveNativeMountSettings = false;
                                 rMod = true;
                             }
