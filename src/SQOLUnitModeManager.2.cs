@@ -75,14 +75,14 @@ namespace CalviLor
             try
             {
                 FieldInfo spawnedBaseField = typeof(UnitEditorManager).GetField("spawnedBase", BindingFlags.NonPublic | BindingFlags.Instance);
-                GameObject[] arr = spawnedBaseField?.GetValue(manager) as GameObject[];
-                if (arr != null)
+                GameObject[] spawnedBases = spawnedBaseField?.GetValue(manager) as GameObject[];
+                if (spawnedBases != null)
                 {
-                    for (int i = 0; i < arr.Length; i++)
+                    for (int i = 0; i < spawnedBases.Length; i++)
                     {
-                        if (arr[i] == null) continue;
-                        trackedEditorSpawnedObjects.Add(arr[i]);
-                        Unit[] units = arr[i].GetComponentsInChildren<Unit>(true);
+                        if (spawnedBases[i] == null) continue;
+                        trackedEditorSpawnedObjects.Add(spawnedBases[i]);
+                        Unit[] units = spawnedBases[i].GetComponentsInChildren<Unit>(true);
                         for (int uIdx = 0; uIdx < units.Length; uIdx++)
                         {
                             Unit u = units[uIdx];
@@ -140,13 +140,13 @@ namespace CalviLor
                 if (manager != null)
                 {
                     FieldInfo spawnedBaseField = typeof(UnitEditorManager).GetField("spawnedBase", BindingFlags.NonPublic | BindingFlags.Instance);
-                    GameObject[] arr = spawnedBaseField?.GetValue(manager) as GameObject[];
-                    if (arr != null)
+                    GameObject[] spawnedBases = spawnedBaseField?.GetValue(manager) as GameObject[];
+                    if (spawnedBases != null)
                     {
-                        for (int i = 0; i < arr.Length; i++)
+                        for (int i = 0; i < spawnedBases.Length; i++)
                         {
-                            if (arr[i] == null) continue;
-                            Unit[] units = arr[i].GetComponentsInChildren<Unit>(true);
+                            if (spawnedBases[i] == null) continue;
+                            Unit[] units = spawnedBases[i].GetComponentsInChildren<Unit>(true);
                             for (int uIdx = 0; uIdx < units.Length; uIdx++)
                             {
                                 Unit u = units[uIdx];
@@ -159,7 +159,7 @@ namespace CalviLor
                                     }
                                 }
                             }
-                            UnityEngine.Object.Destroy(arr[i]);
+                            UnityEngine.Object.Destroy(spawnedBases[i]);
                         }
                     }
                 }
@@ -481,7 +481,7 @@ namespace CalviLor
 
                     // Team and campaign flag are read before the unit is destroyed.
                     Team team = u.Team;
-                    bool camp = u.CampaignUnit;
+                    bool isCampaignUnit = u.CampaignUnit;
 
                     if (editorBrush != null && removeUnitInternalMethod != null)
                     {
@@ -510,13 +510,13 @@ namespace CalviLor
                         // The argument list must match PlaceUnitInternal's parameters exactly. A
                         // count or type mismatch makes Invoke throw, and the outer catch then ends
                         // all remaining respawns.
-                        placeUnitInternalMethod.Invoke(editorBrush, new object[] { cachedOrResolved, team, spawnPos, spawnRot, true, null, false, camp, false, 0 });
+                        placeUnitInternalMethod.Invoke(editorBrush, new object[] { cachedOrResolved, team, spawnPos, spawnRot, true, null, false, isCampaignUnit, false, 0 });
                     }
                     else
                     {
                         Unit respawnedUnit = null;
                         // Fallback used when the brush or its methods were not found.
-                        cachedOrResolved.Spawn(spawnPos, spawnRot, team, ref respawnedUnit, 1f, camp, true);
+                        cachedOrResolved.Spawn(spawnPos, spawnRot, team, ref respawnedUnit, 1f, isCampaignUnit, true);
                     }
                 }
             }
@@ -2238,8 +2238,8 @@ namespace CalviLor
                         if (go.GetComponent<Landfall.TABS.Unit>() == null) continue;
 
                         existing.Add(go);
-                        UnitBlueprint bpx = ScriptableObject.CreateInstance<UnitBlueprint>();
-                        bpx.UnitBase = go;
+                        UnitBlueprint baseBlueprint = ScriptableObject.CreateInstance<UnitBlueprint>();
+                        baseBlueprint.UnitBase = go;
 
                         // Numbers follow discovery order before the sort, so "extrabase_N" does
                         // not reflect alphabetical position.
@@ -2247,7 +2247,7 @@ namespace CalviLor
                         {
                             guid = "extrabase_" + cachedExtraUnitBases.Count,
                             name = go.name,
-                            blueprint = bpx
+                            blueprint = baseBlueprint
                         });
                     }
                 }
@@ -2304,7 +2304,7 @@ namespace CalviLor
                 }
             }
 
-            var seenGuids = new HashSet<string>();
+            var seenKeys = new HashSet<string>();
             for (int i = 0; i < rawBps.Count; i++)
             {
                 UnitBlueprint bp = rawBps[i];
@@ -2317,8 +2317,8 @@ namespace CalviLor
                 // Deduplicated by GUID, or by name when the GUID is empty. The first occurrence
                 // wins, so a session blueprint sharing a key with a database entry is dropped.
                 string uniqueKey = !string.IsNullOrEmpty(guid) ? guid : uName;
-                if (seenGuids.Contains(uniqueKey)) continue;
-                seenGuids.Add(uniqueKey);
+                if (seenKeys.Contains(uniqueKey)) continue;
+                seenKeys.Add(uniqueKey);
 
                 cachedUnitPickerList.Add(new CachedUnitPickerEntry
                 {
@@ -2379,9 +2379,9 @@ namespace CalviLor
         {
             if (manager == null) return null;
             FieldInfo spawnedBaseField = typeof(UnitEditorManager).GetField("spawnedBase", BindingFlags.Instance | BindingFlags.NonPublic);
-            GameObject[] arr = spawnedBaseField?.GetValue(manager) as GameObject[];
+            GameObject[] spawnedBases = spawnedBaseField?.GetValue(manager) as GameObject[];
             // Index 0 of spawnedBase is taken as the main unit.
-            if (arr != null && arr.Length > 0) return arr[0];
+            if (spawnedBases != null && spawnedBases.Length > 0) return spawnedBases[0];
             return null;
         }
 
@@ -2401,14 +2401,14 @@ namespace CalviLor
                 currentRiderField?.SetValue(manager, new DatabaseID());
 
                 FieldInfo spawnedBaseField = typeof(UnitEditorManager).GetField("spawnedBase", BindingFlags.Instance | BindingFlags.NonPublic);
-                GameObject[] arr = spawnedBaseField?.GetValue(manager) as GameObject[];
-                if (arr != null && arr.Length > 1)
+                GameObject[] spawnedBases = spawnedBaseField?.GetValue(manager) as GameObject[];
+                if (spawnedBases != null && spawnedBases.Length > 1)
                 {
-                    for (int i = 1; i < arr.Length; i++)
+                    for (int i = 1; i < spawnedBases.Length; i++)
                     {
-                        if (arr[i] != null) UnityEngine.Object.Destroy(arr[i]);
+                        if (spawnedBases[i] != null) UnityEngine.Object.Destroy(spawnedBases[i]);
                     }
-                    spawnedBaseField.SetValue(manager, new GameObject[] { arr[0] });
+                    spawnedBaseField.SetValue(manager, new GameObject[] { spawnedBases[0] });
                 }
             }
             catch { }
@@ -2885,7 +2885,7 @@ namespace CalviLor
             if (mainUnitObj == null) return;
 
             MountPos[] builtInSeatsAll = mainUnitObj.GetComponentsInChildren<MountPos>(true);
-            int active2hSeatCounter = 0;
+            int mountedSeatCounter = 0;
 
             for (int ri = 0; ri < activeRiders.Count; ri++)
             {
@@ -2894,8 +2894,8 @@ namespace CalviLor
                 // Every rider not in free-walk mode takes the next seat index, even when it is
                 // unresolved or not on the torso. Riders [mounted, free, mounted] get seats 0,
                 // none and 1. UpdateUCRiderPreviewTransforms counts the same way.
-                int mountedIdx = r.freeWalkMode ? -1 : active2hSeatCounter;
-                if (!r.freeWalkMode) active2hSeatCounter++;
+                int mountedIdx = r.freeWalkMode ? -1 : mountedSeatCounter;
+                if (!r.freeWalkMode) mountedSeatCounter++;
                 UnitBlueprint bp = ResolveUnitBlueprint(r.riderGuid, r.riderName);
                 if (bp == null)
                 {
@@ -2906,10 +2906,10 @@ namespace CalviLor
                 ResolveRiderPreviewAnchor(mainUnitObj, builtInSeatsAll, mountedIdx, r, out Transform mountParent, out Vector3 riderLocalPos, out Vector3 riderLocalEuler);
                 try
                 {
-                    Vector3 wp = mountParent.TransformPoint(riderLocalPos);
-                    Quaternion wr = mountParent.rotation * Quaternion.Euler(riderLocalEuler);
+                    Vector3 worldPos = mountParent.TransformPoint(riderLocalPos);
+                    Quaternion worldRot = mountParent.rotation * Quaternion.Euler(riderLocalEuler);
                     Unit u = null;
-                    GameObject[] spawned = bp.Spawn(wp, wr, manager.currentTeam, ref u, 1f, false, false);
+                    GameObject[] spawned = bp.Spawn(worldPos, worldRot, manager.currentTeam, ref u, 1f, false, false);
                     if (spawned == null || spawned.Length == 0 || spawned[0] == null)
                     {
                         ucRiderPreviewObjects.Add(null);
@@ -2960,7 +2960,7 @@ namespace CalviLor
 
             GameObject mainUnitObj = GetEditorMainUnitObject(manager);
             MountPos[] builtInSeatsAll = mainUnitObj != null ? mainUnitObj.GetComponentsInChildren<MountPos>(true) : null;
-            int active2hSeatCounter = 0;
+            int mountedSeatCounter = 0;
 
             for (int i = 0; i < activeRiders.Count; i++)
             {
@@ -2968,8 +2968,8 @@ namespace CalviLor
                 RiderSlotConfig r = activeRiders[i];
                 if (r == null) continue;
 
-                int mountedIdx = r.freeWalkMode ? -1 : active2hSeatCounter;
-                if (!r.freeWalkMode) active2hSeatCounter++;
+                int mountedIdx = r.freeWalkMode ? -1 : mountedSeatCounter;
+                if (!r.freeWalkMode) mountedSeatCounter++;
 
                 // Seat counting runs before this skip so later riders keep their seat indexes.
                 if (root == null || mainUnitObj == null) continue;
@@ -3011,14 +3011,14 @@ namespace CalviLor
             if (mainUnitObj == null) return;
 
             bool hasStance = HasAnyPartLock(activePartLocks) || activeKeepPoseOnDeath;
-            var sc = mainUnitObj.GetComponent<SQOLPartLockController>();
+            var partLockController = mainUnitObj.GetComponent<SQOLPartLockController>();
             // Same rule for the part-lock controller: added only when a lock or keep-pose is set,
             // updated whenever it exists.
-            if (!hasStance && sc == null) return;
+            if (!hasStance && partLockController == null) return;
             
-            if (sc == null) sc = mainUnitObj.AddComponent<SQOLPartLockController>();
+            if (partLockController == null) partLockController = mainUnitObj.AddComponent<SQOLPartLockController>();
             
-            sc.Configure(activePartLocks, activeKeepPoseOnDeath, true);
+            partLockController.Configure(activePartLocks, activeKeepPoseOnDeath, true);
         }
     }
 }
