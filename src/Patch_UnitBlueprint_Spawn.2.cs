@@ -89,8 +89,8 @@ namespace CalviLor
                         // In the editor test or in battle the offset moves the spawn point now;
                         // otherwise only the rotation applies now, and the lift is stored for a
                         // controller to apply later.
-                        bool isTesting = UnitEditorManager.isTestingUnit || SQOLGameStateHelper.IsBattleState();
-                        if (isTesting)
+                        bool isTestOrBattle = UnitEditorManager.isTestingUnit || SQOLGameStateHelper.IsBattleState();
+                        if (isTestOrBattle)
                         {
                             // The offset is in the unit's local frame: with a 90 degree yaw, an
                             // offset of (0,0,1) lands at about (1,0,0) in world space.
@@ -285,28 +285,28 @@ namespace CalviLor
 
                 if (__state.delayLiftUntilBattle)
                 {
-                    var pos = __result[0].GetComponent<SQOLMainUnitPositionController>();
-                    if (pos == null) pos = __result[0].AddComponent<SQOLMainUnitPositionController>();
+                    var posCtrl = __result[0].GetComponent<SQOLMainUnitPositionController>();
+                    if (posCtrl == null) posCtrl = __result[0].AddComponent<SQOLMainUnitPositionController>();
                     // The mounted riders are passed along so the controller receives them together
                     // with the main unit's lift.
-                    pos.ConfigureDelayedBattleLift(__state.pendingWorldLift, record.hoverInPlace, mountedRiderObjs, -1f, 0f);
+                    posCtrl.ConfigureDelayedBattleLift(__state.pendingWorldLift, record.hoverInPlace, mountedRiderObjs, -1f, 0f);
                 }
                 else if (record.hoverInPlace)
                 {
-                    var torso1 = SQOLUnitModeManager.GetTorsoOrRootTransform(__result[0]);
+                    var torso = SQOLUnitModeManager.GetTorsoOrRootTransform(__result[0]);
                     // The hover reference height is the torso when one is found, otherwise the
                     // root.
-                    float referenceY = torso1 != null ? torso1.position.y : __result[0].transform.position.y;
-                    var pos = __result[0].GetComponent<SQOLMainUnitPositionController>();
-                    if (pos == null) pos = __result[0].AddComponent<SQOLMainUnitPositionController>();
-                    pos.ConfigureBattleHover(true, referenceY, -1f, 0f);
+                    float referenceY = torso != null ? torso.position.y : __result[0].transform.position.y;
+                    var posCtrl = __result[0].GetComponent<SQOLMainUnitPositionController>();
+                    if (posCtrl == null) posCtrl = __result[0].AddComponent<SQOLMainUnitPositionController>();
+                    posCtrl.ConfigureBattleHover(true, referenceY, -1f, 0f);
                 }
 
                 // Free-walk companions are spawned here, after the original Spawn, and never
                 // through the blueprint's riders array.
                 if (spawnRiders && __state.freeWalkConfigs.Count > 0)
                 {
-                    bool isTestingUnit = UnitEditorManager.isTestingUnit || SQOLGameStateHelper.IsBattleState();
+                    bool isTestOrBattle = UnitEditorManager.isTestingUnit || SQOLGameStateHelper.IsBattleState();
                     for (int i = 0; i < __state.freeWalkConfigs.Count; i++)
                     {
                         var cfg = __state.freeWalkConfigs[i];
@@ -319,25 +319,25 @@ namespace CalviLor
                         Vector3 relPosLevel = new Vector3(cfg.posX, 0f, cfg.posZ);
                         // Outside test or battle the companion spawns level with the main unit,
                         // with Y dropped, and its height comes back later as lift.
-                        Vector3 worldPos = posistion + rotation * (isTestingUnit ? relPosLocalized : relPosLevel);
+                        Vector3 worldPos = posistion + rotation * (isTestOrBattle ? relPosLocalized : relPosLevel);
                         Quaternion worldRot = rotation * Quaternion.Euler(new Vector3(cfg.rotX, cfg.rotY, cfg.rotZ));
 
-                        Unit riderUnit2 = null;
+                        Unit companionUnit = null;
                         // Adds the main unit's pending lift to the companion's own height. For
                         // example, a pending (0,1,0) with posY 2 and no rotation gives (0,3,0), so
                         // battleStartLift is 3.
                         Vector3 pendingWorldLift = ((__state.delayLiftUntilBattle) ? __state.pendingWorldLift : Vector3.zero) + (rotation * new Vector3(0f, cfg.posY, 0f));
                         float battleStartLift = pendingWorldLift.y;
 
-                        if (isTestingUnit)
+                        if (isTestOrBattle)
                         {
                             // In testing the companion already stands at its height, so the lift
                             // is recomputed as unitPosY plus posY.
                             battleStartLift = (record != null ? record.unitPosY : 0f) + cfg.posY;
                         }
 
-                        GameObject[] riderSpawns = riderBP.Spawn(worldPos, worldRot, team, ref riderUnit2, 1f, false, false, 0, default(TFBGames.UnitPoolInfo?));
-                        if (riderSpawns != null && riderSpawns.Length > 0 && riderUnit2 != null)
+                        GameObject[] riderSpawns = riderBP.Spawn(worldPos, worldRot, team, ref companionUnit, 1f, false, false, 0, default(TFBGames.UnitPoolInfo?));
+                        if (riderSpawns != null && riderSpawns.Length > 0 && companionUnit != null)
                         {
                             allRiderObjs.AddRange(riderSpawns);
                             // A drop with a delay above 0.05 and a lift above 0.15 hands the
@@ -349,38 +349,38 @@ namespace CalviLor
                             bool needsLiftUntilBattle = battleStartLift > 0.15f && !cfg.dropOnBattleStart || deferDropUntilBattleStart;
                             float parachuteDelayUntilBattle = deferDropUntilBattleStart ? cfg.dropDelay : -1f;
 
-                            if (!isTestingUnit)
+                            if (!isTestOrBattle)
                             {
-                                riderUnit2.FreezeBody();
+                                companionUnit.FreezeBody();
                                 // 0.0025 is 0.05 squared, so lifts shorter than 0.05 get no
                                 // controller.
                                 if (pendingWorldLift.sqrMagnitude > 0.0025f)
                                 {
-                                    var ctrl = riderUnit2.gameObject.GetComponent<SQOLMainUnitPositionController>();
-                                    if (ctrl == null) ctrl = riderUnit2.gameObject.AddComponent<SQOLMainUnitPositionController>();
+                                    var ctrl = companionUnit.gameObject.GetComponent<SQOLMainUnitPositionController>();
+                                    if (ctrl == null) ctrl = companionUnit.gameObject.AddComponent<SQOLMainUnitPositionController>();
                                     ctrl.ConfigureDelayedBattleLift(pendingWorldLift, needsLiftUntilBattle, null, parachuteDelayUntilBattle, cfg.parachuteSpeed);
                                 }
                             }
                             else if (needsLiftUntilBattle)
                             {
-                                var torso3 = SQOLUnitModeManager.GetTorsoOrRootTransform(riderUnit2.gameObject);
-                                float referenceY3 = torso3 != null ? torso3.position.y : riderUnit2.transform.position.y;
-                                var pos = riderUnit2.gameObject.GetComponent<SQOLMainUnitPositionController>();
-                                if (pos == null) pos = riderUnit2.gameObject.AddComponent<SQOLMainUnitPositionController>();
-                                pos.ConfigureBattleHover(true, referenceY3, parachuteDelayUntilBattle, cfg.parachuteSpeed);
+                                var companionTorso = SQOLUnitModeManager.GetTorsoOrRootTransform(companionUnit.gameObject);
+                                float companionReferenceY = companionTorso != null ? companionTorso.position.y : companionUnit.transform.position.y;
+                                var posCtrl = companionUnit.gameObject.GetComponent<SQOLMainUnitPositionController>();
+                                if (posCtrl == null) posCtrl = companionUnit.gameObject.AddComponent<SQOLMainUnitPositionController>();
+                                posCtrl.ConfigureBattleHover(true, companionReferenceY, parachuteDelayUntilBattle, cfg.parachuteSpeed);
                             }
 
                             if (cfg.dropOnBattleStart && battleStartLift > 0.35f && !deferDropUntilBattleStart)
                             {
-                                var parachuteController = riderUnit2.gameObject.GetComponent<SQOLParachuteController>();
-                                if (parachuteController == null) parachuteController = riderUnit2.gameObject.AddComponent<SQOLParachuteController>();
+                                var parachuteController = companionUnit.gameObject.GetComponent<SQOLParachuteController>();
+                                if (parachuteController == null) parachuteController = companionUnit.gameObject.AddComponent<SQOLParachuteController>();
                                 parachuteController.Init(cfg.parachuteSpeed);
                             }
 
-                            var squad = riderUnit2.gameObject.AddComponent<SQOLSquadCompanionController>();
+                            var squad = companionUnit.gameObject.AddComponent<SQOLSquadCompanionController>();
                             // The companion keeps relPosLocalized relative to the main unit; the
                             // last flag is true outside test or battle.
-                            squad.Init(riderUnit2, unitToSpawn, relPosLocalized, cfg.killWithMain, !isTestingUnit);
+                            squad.Init(companionUnit, unitToSpawn, relPosLocalized, cfg.killWithMain, !isTestOrBattle);
 
                             // The main unit's RiderHolder records the first object of each
                             // companion spawn once.

@@ -21,26 +21,26 @@ namespace CalviLor
 
                 if (record == null || record.riders == null || record.riders.Count == 0) return;
 
-                List<RiderSlotConfig> dominantRiders = new List<RiderSlotConfig>();
+                List<RiderSlotConfig> mountedRiders = new List<RiderSlotConfig>();
                 for (int i = 0; i < record.riders.Count; i++)
                 {
                     // Free-walk riders get no mount slot; only the other riders are placed.
                     if (record.riders[i] != null && !record.riders[i].freeWalkMode)
                     {
-                        dominantRiders.Add(record.riders[i]);
+                        mountedRiders.Add(record.riders[i]);
                     }
                 }
 
-                if (dominantRiders.Count == 0) return;
+                if (mountedRiders.Count == 0) return;
 
                 // Includes inactive mounts. Rider slot i reuses the i-th mount found in hierarchy
                 // order.
                 MountPos[] existingMounts = __instance.gameObject.GetComponentsInChildren<MountPos>(true);
-                int totalRiderSlots = dominantRiders.Count;
+                int totalRiderSlots = mountedRiders.Count;
 
                 for (int i = 0; i < totalRiderSlots; i++)
                 {
-                    RiderSlotConfig cfg = dominantRiders[i];
+                    RiderSlotConfig cfg = mountedRiders[i];
                     // An empty attach bone falls back to Torso.
                     string bone = string.IsNullOrEmpty(cfg.attachBone) ? "Torso" : cfg.attachBone;
 
@@ -81,9 +81,9 @@ namespace CalviLor
                     else
                     {
                         // Riders beyond the existing mounts get new mounts under the bone.
-                        GameObject mObj = new GameObject("SQOL_MountPos_" + i);
-                        mObj.transform.SetParent(boneTransform, false);
-                        targetMount = mObj.AddComponent<MountPos>();
+                        GameObject mountObj = new GameObject("SQOL_MountPos_" + i);
+                        mountObj.transform.SetParent(boneTransform, false);
+                        targetMount = mountObj.AddComponent<MountPos>();
                         targetMount.transform.localPosition = new Vector3(cfg.posX, cfg.posY, cfg.posZ);
                         targetMount.transform.localEulerAngles = new Vector3(cfg.rotX, cfg.rotY, cfg.rotZ);
                     }
