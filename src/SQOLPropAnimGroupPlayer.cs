@@ -446,18 +446,18 @@ namespace CalviLor
             // Recent equip records are matched by the unit's top-level object, and weapons are
             // excluded. recentClaimed drops repeated records for the same item, so each item
             // appears once, in record order.
-            GameObject troll = unitRoot.transform.root != null ? unitRoot.transform.root.gameObject : unitRoot;
+            GameObject topRoot = unitRoot.transform.root != null ? unitRoot.transform.root.gameObject : unitRoot;
             List<SpawnedPropEquipEntry> recentMatches = new List<SpawnedPropEquipEntry>(256);
             HashSet<CharacterItem> recentClaimed = new HashSet<CharacterItem>();
             for (int i = 0; i < SQOLPropAnimManager.recentEquippedProps.Count; i++)
             {
-                var r = SQOLPropAnimManager.recentEquippedProps[i];
-                if (r == null || r.item == null) continue;
-                if (r.unitRoot != troll) continue;
-                if (r.item.GetComponent<Weapon>() != null) continue;
-                if (recentClaimed.Add(r.item))
+                var entry = SQOLPropAnimManager.recentEquippedProps[i];
+                if (entry == null || entry.item == null) continue;
+                if (entry.unitRoot != topRoot) continue;
+                if (entry.item.GetComponent<Weapon>() != null) continue;
+                if (recentClaimed.Add(entry.item))
                 {
-                    recentMatches.Add(r);
+                    recentMatches.Add(entry);
                 }
             }
 
@@ -1052,10 +1052,10 @@ namespace CalviLor
 
             // Pitch axis: the anchor's right vector, turned by any parent rotation and flattened
             // to horizontal. If flattening leaves almost nothing, plain right is used.
-            Vector3 targetDir = pivotBaseValid ? parentBaseRotQ * Vector3.right : Vector3.right;
-            targetDir.y = 0f;
-            if (targetDir.sqrMagnitude < 0.0001f) targetDir = Vector3.right;
-            else targetDir.Normalize();
+            Vector3 pitchAxis = pivotBaseValid ? parentBaseRotQ * Vector3.right : Vector3.right;
+            pitchAxis.y = 0f;
+            if (pitchAxis.sqrMagnitude < 0.0001f) pitchAxis = Vector3.right;
+            else pitchAxis.Normalize();
 
             Quaternion targetAimQuat = Quaternion.identity;
             // Limits: yaw from 1 to 180 degrees off forward, and up and down pitch from 0 to 90
@@ -1073,7 +1073,7 @@ namespace CalviLor
                 if (cfg.aimAxisMode == 2)
                 {
                     float pitch = (pingPong >= 0f) ? (-pingPong * maxUp) : (-pingPong * maxDown);
-                    targetAimQuat = Quaternion.AngleAxis(pitch, targetDir);
+                    targetAimQuat = Quaternion.AngleAxis(pitch, pitchAxis);
                 }
                 else
                 {
@@ -1088,8 +1088,8 @@ namespace CalviLor
                 {
                     // The target is brought into anchor space and measured from the pivot, so the
                     // aim is relative to the body bone rather than the world.
-                    Vector3 groupPivotGlobal = anchor.InverseTransformPoint(targetWorldPos);
-                    Vector3 vToTarget = (groupPivotGlobal - pivotRootPos);
+                    Vector3 targetLocalPos = anchor.InverseTransformPoint(targetWorldPos);
+                    Vector3 vToTarget = (targetLocalPos - pivotRootPos);
                     if (vToTarget.sqrMagnitude > 0.0001f)
                     {
                         // Mode 1 is yaw only: the flattened direction is limited to maxAngle from
@@ -1118,7 +1118,7 @@ namespace CalviLor
                             float horizDist = Mathf.Sqrt(vToTarget.x * vToTarget.x + vToTarget.z * vToTarget.z);
                             float pitchAngleRaw = -Mathf.Atan2(vToTarget.y, Mathf.Max(0.001f, horizDist)) * Mathf.Rad2Deg;
                             float pitchAngle = Mathf.Clamp(pitchAngleRaw, -maxUp, maxDown);
-                            targetAimQuat = Quaternion.AngleAxis(pitchAngle, targetDir);
+                            targetAimQuat = Quaternion.AngleAxis(pitchAngle, pitchAxis);
                         }
                         else
                         {
@@ -1179,8 +1179,8 @@ namespace CalviLor
 
                 // Conjugating by customPivotLocalRot expresses the aim in the pivot's own axes
                 // rather than the anchor's.
-                Quaternion riderFix = Quaternion.Euler(cfg.customPivotLocalRot);
-                Quaternion rotWorld = riderFix * st.currentAimQuat * Quaternion.Inverse(riderFix);
+                Quaternion pivotLocalRot = Quaternion.Euler(cfg.customPivotLocalRot);
+                Quaternion rotWorld = pivotLocalRot * st.currentAimQuat * Quaternion.Inverse(pivotLocalRot);
 
                 // With a group pivot each member orbits it; without one each member only rotates
                 // in place.
@@ -1532,9 +1532,9 @@ namespace CalviLor
                     float rawNorm = st.activeTime / cycleDur;
 
                     float virtT = (cfg.repeatMode == 2) ? Mathf.Clamp01(rawNorm) : rawNorm;
-                    Vector3 spinPerFrame = cfg.spinEulerPerCycle * virtT;
+                    Vector3 spinRotDelta = cfg.spinEulerPerCycle * virtT;
 
-                    ApplyGroupTransformPose(st, Vector3.zero, spinPerFrame, Vector3.one, null, null, 0f);
+                    ApplyGroupTransformPose(st, Vector3.zero, spinRotDelta, Vector3.one, null, null, 0f);
 
                     if (cfg.repeatMode == 2 && rawNorm >= 1f && !st.onceCompleted)
                     {
@@ -1655,8 +1655,8 @@ namespace CalviLor
         /// </summary>
         private void ApplyGroupKeyframeDirect(RuntimeGroupState st, int frameIdx)
         {
-            PropAnimKeyframe kF = st.cfg.keyframes[frameIdx];
-            ApplyGroupTransformPose(st, Vector3.zero, Vector3.zero, Vector3.one, kF, kF, 0f);
+            PropAnimKeyframe keyframe = st.cfg.keyframes[frameIdx];
+            ApplyGroupTransformPose(st, Vector3.zero, Vector3.zero, Vector3.one, keyframe, keyframe, 0f);
         }
 
         /// <summary>

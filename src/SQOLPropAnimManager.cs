@@ -249,13 +249,13 @@ public static class SQOLPropAnimManager {
 				bool useGroupPivot = p[3].Trim() == "1";
 				bool hasCustomPiv  = p[4].Trim() == "1";
 				var cPos = new Vector3(ParseInvFloat(p[5]), ParseInvFloat(p[6]), ParseInvFloat(p[7]));
-				var sp   = new Vector3(ParseInvFloat(p[8]), ParseInvFloat(p[9]), ParseInvFloat(p[10]));
+				var spinEuler = new Vector3(ParseInvFloat(p[8]), ParseInvFloat(p[9]), ParseInvFloat(p[10]));
 				int tMode = RemapLegacyTriggerMode(ParseInvInt(p[11]));
 				int rMode = ParseInvInt(p[12]);
 				int cMode = ParseInvInt(p[13]);
 				float sDel = ParseInvFloat(p[14]);
 				float cDur = Mathf.Max(0.05f, ParseInvFloat(p[15], 1.2f));
-				bool died  = p[16].Trim() == "1";
+				bool stopOnDeath = p[16].Trim() == "1";
 				// Each field from index 17 on is read only when the line is long enough. Otherwise
 				// it takes a fixed default, for example aim up 60, aim down 15, parent index -1
 				// and pivot bone "Auto".
@@ -278,13 +278,13 @@ public static class SQOLPropAnimManager {
 					useGroupPivot    = useGroupPivot,
 					hasCustomPivot   = hasCustomPiv,
 					customPivotLocalPos = cPos,
-					spinEulerPerCycle = sp,
+					spinEulerPerCycle = spinEuler,
 					triggerMode      = tMode,
 					repeatMode       = rMode,
 					curveMode        = cMode,
 					startDelay       = sDel,
 					cycleDuration    = cDur,
-					stopOnDeath      = died,
+					stopOnDeath      = stopOnDeath,
 					curveStrength    = curveStr,
 					hitPartFilter    = hitPartFilter,
 					onEndAction      = onEndAction,
@@ -354,9 +354,9 @@ public static class SQOLPropAnimManager {
 		loaded = true;
 		try {
 			units.Clear();
-			string f = GetFilePath();
-			if (!File.Exists(f)) return;
-			var lines = File.ReadAllLines(f, System.Text.Encoding.UTF8);
+			string filePath = GetFilePath();
+			if (!File.Exists(filePath)) return;
+			var lines = File.ReadAllLines(filePath, System.Text.Encoding.UTF8);
 			UnitPropAnimRecord current = null;
 			for (int i = 0; i < lines.Length; i++) {
 				// Expects a ===UNIT=== line and then an ID line, followed by group lines. Lines

@@ -188,34 +188,34 @@ namespace CalviLor
             {
                 PropAnimMember m = members[i];
                 if (m == null) continue;
-                Vector3 lp = m.basePos;
+                Vector3 localPos = m.basePos;
                 // Without unifiedRoot every member uses its stored basePos. With it, the position
                 // of a live prop, hand weapon or rider preview is converted into unifiedRoot's
                 // local space, and basePos is kept only when none of these is found.
                 if (unifiedRoot != null)
                 {
                     if (m.wrapper != null && m.wrapper.spawnedProp != null)
-                        lp = unifiedRoot.InverseTransformPoint(m.wrapper.spawnedProp.transform.position);
+                        localPos = unifiedRoot.InverseTransformPoint(m.wrapper.spawnedProp.transform.position);
                     else if (m.weaponHand == 1 || m.weaponHand == 2)
                     {
                         UnitEditorManager.EquipedWeaponWrapper actWrapper = (m.weaponHand == 1) ? resolvedEditor?.RightHandedWeapon : resolvedEditor?.LeftHandedWeapon;
                         if (actWrapper != null && actWrapper.spawnedProp != null)
-                            lp = unifiedRoot.InverseTransformPoint(actWrapper.spawnedProp.transform.position);
+                            localPos = unifiedRoot.InverseTransformPoint(actWrapper.spawnedProp.transform.position);
                     }
                     else if (m.riderIndex >= 0 && m.riderIndex < SQOLUnitModeManager.ucRiderPreviewObjects.Count)
                     {
                         // riderIndex is checked against the bounds of the preview list first, so
                         // an index outside the list keeps basePos.
-                        GameObject rd = SQOLUnitModeManager.ucRiderPreviewObjects[m.riderIndex];
-                        if (rd != null) lp = unifiedRoot.InverseTransformPoint(rd.transform.position);
+                        GameObject riderPreview = SQOLUnitModeManager.ucRiderPreviewObjects[m.riderIndex];
+                        if (riderPreview != null) localPos = unifiedRoot.InverseTransformPoint(riderPreview.transform.position);
                     }
                 }
 
-                if (!found) { minP = lp; maxP = lp; found = true; }
+                if (!found) { minP = localPos; maxP = localPos; found = true; }
                 else
                 {
-                    minP = Vector3.Min(minP, lp);
-                    maxP = Vector3.Max(maxP, lp);
+                    minP = Vector3.Min(minP, localPos);
+                    maxP = Vector3.Max(maxP, localPos);
                 }
             }
             // Returns the centre of the axis-aligned box around all positions, not their average.
@@ -232,12 +232,12 @@ namespace CalviLor
             if (keyframes == null) keyframes = new List<PropAnimKeyframe>();
             if (keyframes.Count == 0)
             {
-                PropAnimKeyframe pf1 = new PropAnimKeyframe { duration = Mathf.Max(0.05f, cycleDuration) };
+                PropAnimKeyframe firstFrame = new PropAnimKeyframe { duration = Mathf.Max(0.05f, cycleDuration) };
                 for (int m = 0; m < members.Count; m++)
                 {
-                    pf1.poses.Add(new PropKeyframePose { posDelta = Vector3.zero, rotDelta = Vector3.zero, scaleMult = Vector3.one });
+                    firstFrame.poses.Add(new PropKeyframePose { posDelta = Vector3.zero, rotDelta = Vector3.zero, scaleMult = Vector3.one });
                 }
-                keyframes.Add(pf1);
+                keyframes.Add(firstFrame);
             }
             else
             {
