@@ -186,8 +186,8 @@ namespace CalviLor
                 Quaternion hRot = hipTf.rotation;
                 // The squared length check avoids inverting a degenerate hip rotation; in that
                 // case the root is placed directly on the target.
-                float q = hRot.x * hRot.x + hRot.y * hRot.y + hRot.z * hRot.z + hRot.w * hRot.w;
-                if (q > 0.0001f)
+                float magSq = hRot.x * hRot.x + hRot.y * hRot.y + hRot.z * hRot.z + hRot.w * hRot.w;
+                if (magSq > 0.0001f)
                 {
                     // Rotation is applied to the root first, and the hip offset is measured after
                     // it. Example: with no rotation change, a hip 0.8 above the root and a target
@@ -308,9 +308,9 @@ namespace CalviLor
                 if (gsProp == null) return false;
                 if (cachedGsm == null)
                 {
-                    MethodInfo gsm = ResolveGetServiceMethod();
-                    if (gsm == null) return false;
-                    cachedGsm = gsm.Invoke(null, null);
+                    MethodInfo getServiceMethod = ResolveGetServiceMethod();
+                    if (getServiceMethod == null) return false;
+                    cachedGsm = getServiceMethod.Invoke(null, null);
                     if (cachedGsm == null) return false;
                 }
                 object val = gsProp.GetValue(cachedGsm, null);

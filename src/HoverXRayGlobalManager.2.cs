@@ -320,9 +320,9 @@ namespace CalviLor
                         // ExtractRenderersFromFieldObject match against this form. Any field whose
                         // name contains "unit", "root", "parent" or "catalog" is skipped,
                         // including names such as "rootBone".
-                        string r = f.Name.ToLower();
+                        string lowerName = f.Name.ToLower();
                         // Ignore key structures that point to the core Unit, not the individual prop mesh
-                        if (r.Contains("unit") || r.Contains("root") || r.Contains("parent") || r.Contains("catalog"))
+                        if (lowerName.Contains("unit") || lowerName.Contains("root") || lowerName.Contains("parent") || lowerName.Contains("catalog"))
                         {
                             continue;
                         }
@@ -330,7 +330,7 @@ namespace CalviLor
                         object val = f.GetValue(spawnedProp);
                         if (val == null) continue;
 
-                        ExtractRenderersFromFieldObject(val, r, renderers);
+                        ExtractRenderersFromFieldObject(val, lowerName, renderers);
                     }
                     catch (Exception)
                     {
@@ -804,9 +804,9 @@ namespace CalviLor
                     
                     if (method != null)
                     {
-                        ParameterInfo[] k = method.GetParameters();
-                        if (k.Length == 1) method.Invoke(equipGrid, new object[] { eqClothes });
-                        else if (k.Length == 0) method.Invoke(equipGrid, null);
+                        ParameterInfo[] parameters = method.GetParameters();
+                        if (parameters.Length == 1) method.Invoke(equipGrid, new object[] { eqClothes });
+                        else if (parameters.Length == 0) method.Invoke(equipGrid, null);
                     }
                 }
             }

@@ -213,14 +213,14 @@ namespace CalviLor
         {
             if (go == null || rbType == null) return null;
             // The new body is kinematic with gravity off, so it stays put until code moves it.
-            Component existing = go.AddComponent(rbType);
-            if (existing != null)
+            Component body = go.AddComponent(rbType);
+            if (body != null)
             {
-                if (isKinematicProp != null) isKinematicProp.SetValue(existing, true, null);
+                if (isKinematicProp != null) isKinematicProp.SetValue(body, true, null);
                 PropertyInfo gravProp = rbType.GetProperty("useGravity", BindingFlags.Public | BindingFlags.Instance);
-                if (gravProp != null) gravProp.SetValue(existing, false, null);
+                if (gravProp != null) gravProp.SetValue(body, false, null);
             }
-            return existing;
+            return body;
         }
 
         /// <summary>

@@ -168,9 +168,9 @@ namespace CalviLor
                 if (dist > 6.5f)
                 {
                     Vector3 vel = SQOLPhysicsHelper.GetVelocity(companionTorsoRb);
-                    Vector3 subtle = diff.normalized * Mathf.Clamp((dist - 6.5f) * 2f, 0f, 7f);
-                    vel.x = Mathf.Lerp(vel.x, subtle.x, Time.fixedDeltaTime * 2.5f);
-                    vel.z = Mathf.Lerp(vel.z, subtle.z, Time.fixedDeltaTime * 2.5f);
+                    Vector3 targetVel = diff.normalized * Mathf.Clamp((dist - 6.5f) * 2f, 0f, 7f);
+                    vel.x = Mathf.Lerp(vel.x, targetVel.x, Time.fixedDeltaTime * 2.5f);
+                    vel.z = Mathf.Lerp(vel.z, targetVel.z, Time.fixedDeltaTime * 2.5f);
                     SQOLPhysicsHelper.SetVelocity(companionTorsoRb, vel);
                 }
             }
