@@ -389,21 +389,21 @@ namespace CalviLor
 
             Transform tf = null;
             CharacterItem itemCast = val as CharacterItem;
-            if (itemCast != null && itemCast != null)
+            if (itemCast != null)
             {
                 tf = itemCast.transform;
             }
             else
             {
                 var goCast = val as GameObject;
-                if (goCast != null && goCast != null)
+                if (goCast != null)
                 {
                     tf = goCast.transform;
                 }
                 else
                 {
                     var tfCast = val as Transform;
-                    if (tfCast != null && tfCast != null)
+                    if (tfCast != null)
                     {
                         tf = tfCast;
                     }
@@ -427,21 +427,21 @@ namespace CalviLor
 
                         Transform itemTf = null;
                         CharacterItem entryItemCast = item as CharacterItem;
-                        if (entryItemCast != null && entryItemCast != null)
+                        if (entryItemCast != null)
                         {
                             itemTf = entryItemCast.transform;
                         }
                         else
                         {
                             var entryGoCast = item as GameObject;
-                            if (entryGoCast != null && entryGoCast != null)
+                            if (entryGoCast != null)
                             {
                                 itemTf = entryGoCast.transform;
                             }
                             else
                             {
                                 var entryTfCast = item as Transform;
-                                if (entryTfCast != null && entryTfCast != null)
+                                if (entryTfCast != null)
                                 {
                                     itemTf = entryTfCast;
                                 }

@@ -463,8 +463,8 @@ namespace CalviLor
                             // Step buttons and the text box are not limited to the slider's min
                             // and max.
                             valFloat += stepVal;
-                            // Integer rows are rounded after stepping, so a 0.5 step on 2 gives 3
-                            // (2.5 rounded to even 2 under Mathf.Round's banker's rounding).
+                            // Integer rows are rounded after stepping, so a 0.5 step on 2 gives 2
+                            // (2.5 rounds to the even 2 under Mathf.Round's banker's rounding).
                             if (fmt == "F0") valFloat = Mathf.Round(valFloat);
                             valStr = valFloat.ToString(fmt, CultureInfo.InvariantCulture);
                             changed = true;
