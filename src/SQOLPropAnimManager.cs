@@ -169,8 +169,8 @@ public static class SQOLPropAnimManager {
 		if (lines == null || g == null) return;
 		// Writes 32 pipe-separated fields, with the tag at index 0. The order must match the
 		// indices read by TryParseGroupSubLine, and new fields only go on the end so that shorter
-		// lines still parse with defaults. The trigger mode is written through the same mapping as
-		// RemapLegacyTriggerMode: 4 becomes 2 and 5 or more is lowered by one.
+		// lines still parse with defaults. The trigger mode is written in the numbering that
+		// RemapLegacyTriggerMode reads: 4 or more is raised by one, so it reads back unchanged.
 		lines.Add(string.Format(CultureInfo.InvariantCulture,
 			"ANIMGRP|{0}|{1}|{2}|{3}|{4}|{5}|{6}|{7}|{8}|{9}|{10}|{11}|{12}|{13}|{14}|{15}|{16}|{17}|{18}|{19}|{20}|{21}|{22}|{23}|{24}|{25}|{26}|{27}|{28}|{29}|{30}",
 			SanitizePipe(g.groupName),
@@ -179,7 +179,7 @@ public static class SQOLPropAnimManager {
 			g.hasCustomPivot ? "1" : "0",
 			g.customPivotLocalPos.x, g.customPivotLocalPos.y, g.customPivotLocalPos.z,
 			g.spinEulerPerCycle.x, g.spinEulerPerCycle.y, g.spinEulerPerCycle.z,
-			g.triggerMode == 4 ? 2 : (g.triggerMode >= 5 ? g.triggerMode - 1 : g.triggerMode),
+			g.triggerMode >= 4 ? g.triggerMode + 1 : g.triggerMode,
 			g.repeatMode, g.curveMode,
 			g.startDelay, g.cycleDuration,
 			g.stopOnDeath ? "1" : "0",
