@@ -48,6 +48,8 @@ public static class SQOLPropAnimManager {
 	/// far as it got.
 	/// </summary>
 	private static bool loaded = false;
+	// Set when the save file could not be read nor kept aside, so it is not overwritten.
+	private static bool loadFailed;
 	public static readonly List<SpawnedPropEquipEntry> recentEquippedProps = new List<SpawnedPropEquipEntry>(1024);
 	private static string GetFilePath() {
 		// Creates the save folder as a side effect, so both load and save may create the
@@ -379,9 +381,16 @@ public static class SQOLPropAnimManager {
 			// appears.
 			if (current != null && current.groups.Count > 0) units.Add(current);
 		} catch (Exception) {
+			try {
+				string filePath = GetFilePath();
+				if (File.Exists(filePath)) File.Copy(filePath, filePath + ".bak", true);
+			} catch (Exception) {
+				loadFailed = true;
+			}
 		}
 	}
 	public static void Save() {
+		if (loadFailed) return;
 		try {
 			var lines = new List<string>();
 			for (int i = 0; i < units.Count; i++) {
